@@ -1,0 +1,12 @@
+namespace EvraNix.Automation
+{
+    /// <summary>
+    /// None is the default value and means no refusal.
+    /// </summary>
+    public enum CircleRefusal
+    {
+        None,
+        NoCentre,
+        NoStartPoint,
+    }
+}
