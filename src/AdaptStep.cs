@@ -40,7 +40,7 @@ public sealed class AdaptStep(string id, string[] occurrences, string[] spanPoin
     {
         // The fit that comes back replaces Fit, so a later switched-off run replays the fit
         // recorded here.
-        Fit = await AdaptRuntime.RunAsync(r, Id, r.AdaptPoints(Id), _occurrences, autoRename: true, _spanPoints, _heldPoints, points, _perPointNames);
+        Fit = await AdaptRuntime.RunAsync(r, Id, r.AdaptPoints(Id), _occurrences, review: true, _spanPoints, _heldPoints, points, _perPointNames);
         // An adapt queues no work; its effect is finished once the fit returns.
         return null;
     }
@@ -84,8 +84,8 @@ public abstract class V1AdaptStep(string id, string[] names, string[] occurrence
 
     protected override async Task<Task?> Step(RunScope r, Pose3<double>[] points)
     {
-        // V1 applies the fit on the given names, without renaming (autoRename: false).
-        Fit = await AdaptRuntime.RunAsync(r, Id, _names, _occurrences, autoRename: false, _spanPoints, _heldPoints, points, null);
+        // V1 applies the fit on the given names, without renaming (review: false).
+        Fit = await AdaptRuntime.RunAsync(r, Id, _names, _occurrences, review: false, _spanPoints, _heldPoints, points, null);
         return null;
     }
 
@@ -96,7 +96,7 @@ public abstract class V1AdaptStep(string id, string[] names, string[] occurrence
     /// full fit again, with the same arguments as Step.
     /// </summary>
     protected override async Task WhenSwitchedOff(RunScope r, Pose3<double>[] points)
-        => Fit = await AdaptRuntime.RunAsync(r, Id, _names, _occurrences, autoRename: false, _spanPoints, _heldPoints, points, null);
+        => Fit = await AdaptRuntime.RunAsync(r, Id, _names, _occurrences, review: false, _spanPoints, _heldPoints, points, null);
 }
 
 /// <summary>

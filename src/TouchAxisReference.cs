@@ -65,9 +65,9 @@ public sealed record TouchAxisReference(
         // 2 needs at least 3 mm of travel.
         if (travel < minimumTravel) return axis == TouchProbeAxis.Z ? TouchSenseText.RaiseStartPoint(minimumTravel) : TouchSenseText.MoveStartAway(axis, minimumTravel);
         var required = travel + maxCorrectionMm + 2;
-        // Negated so a NaN depth or travel falls through to refusal rather than acceptance; e.g.
+        // Compared so a NaN depth or travel falls through to refusal rather than acceptance; e.g.
         // travel 10, correction 3 gives required 15, so a maximum depth of 14 refuses.
-        if (!(maxDepthMm < required)) return null;
+        if (maxDepthMm >= required) return null;
         return axis == TouchProbeAxis.Z ? TouchSenseText.RaiseMaxDepth(required) : TouchSenseText.RaiseMaxTravel(required);
     }
 

@@ -478,9 +478,9 @@ public sealed class TouchSenseStep : BlockStep
 
         // Replay happens after the two-probe refusal, so a misconfigured plane step cannot pass by
         // reusing an old correction.
-        if (r.TryReplayCorrection(Id, out TouchCorrection? remembered))
+        if (r.TryReplayCorrection(Id, out TouchCorrection remembered))
         {
-            Apply(r, remembered!, replayed: true);
+            Apply(r, remembered, replayed: true);
             return null;
         }
 
@@ -711,10 +711,10 @@ public sealed class TouchSenseStep : BlockStep
         {
             if (ExtraStarts.Length == 1)
                 throw new InvalidOperationException(TouchSenseText.TwoProbesCannotDefineAPlane(_name));
-            if (!r.TryReplayCorrection(Id, out TouchCorrection? remembered))
+            if (!r.TryReplayCorrection(Id, out TouchCorrection remembered))
                 throw new InvalidOperationException(TouchSenseText.NothingToReuse(_name));
             // A remembered single height is no plane, so a plane step refuses to reuse it.
-            if (remembered!.Plane is null)
+            if (remembered.Plane is null)
                 throw new InvalidOperationException(TouchSenseText.NoPlaneToReuse(_name));
             Apply(r, remembered, replayed: true);
             return Task.CompletedTask;

@@ -225,7 +225,7 @@ namespace EvraNix.Automation.ProgramModel
             ArmDidNotStopException => ArmDidNotStop,
             TouchSensingNotReadyException notReady => NotReady(notReady.Reason),
             TouchSignalStaleException => SignalNotUpdating,
-            TouchSensingLostException lost => lost.Reason == TouchSensingLostReason.DeviceChanged
+            TouchSensingLostException lost => lost.Reason is TouchSensingLostReason.DeviceChanged or TouchSensingLostReason.ConfigurationChanged
                 ? DeviceChanged
                 : SwitchedOffDuringProbe,
             TimeoutException => SignalNotUpdating,

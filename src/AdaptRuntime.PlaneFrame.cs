@@ -1,0 +1,27 @@
+using EvraNix.Drawing;
+
+namespace EvraNix.Automation.ProgramModel;
+
+public static partial class AdaptRuntime
+{
+    private readonly partial struct PlaneFrameMap
+    {
+        /// <summary>A world point in the measured plane's own coordinates, depth included.</summary>
+        public Vector3<double> ToLocal(Point3<double> p)
+        {
+            var (x, y, z) = _r.MulT(p.X - _o.X, p.Y - _o.Y, p.Z - _o.Z);
+            return new Vector3<double>(x, y, z);
+        }
+
+        /// <summary>
+        /// A fit given in world as the same fit in the plane: its slide at the frame's origin taken
+        /// into the plane, the same turn.
+        /// </summary>
+        public PlanarFit ToLocalFit(PlanarFit world)
+        {
+            var at = world.Apply(_o);
+            var (x, y, _) = _r.MulT(at.X - _o.X, at.Y - _o.Y, 0.0);
+            return PlanarFit.FromComponents(x, y, world.RotationDegrees);
+        }
+    }
+}
