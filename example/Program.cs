@@ -44,7 +44,7 @@ Add(new CornerStep("b8", "C", "E", "X", 5, Velocity.Percentage(20), Velocity.MmP
 Add(new CircularStep("b9", "E", "X", Velocity.MmPerSecond(10)));
 Add(new CircleStep("b10", "X", "M", 20, 0, 0, 0, 360, true, false, 0, 0, Velocity.MmPerSecond(50)));
 AddAxis(new AxisMoveStep("b11", "positioner", "Tilt", "Tilt", AxisKind.Rotary, AxisOperation.MoveAbsolute, 30, 45, false), tilt);
-AddAxis(new AxisMoveStep("b12", "track", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveRelative, 100, 50, false)
+AddAxis(new AxisMoveStep("b12", "linearTrack", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveRelative, 100, 50, false)
 {
     Rows = [new AxisSyncRow(50, "B", 20), new AxisSyncRow(100, "C", 20)],
 }, slide);

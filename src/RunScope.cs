@@ -29,7 +29,8 @@ public delegate Task<AdaptReview> AdaptReviewWire(string blockId,
 public sealed class RunScope
 {
     private static readonly TimeSpan PausePoll = TimeSpan.FromMilliseconds(20);
-    private static readonly TimeSpan LeadPoll = TimeSpan.FromMilliseconds(5);
+    /// <summary>How often the arc-off lead samples the arm; long enough that a late sample does not read as a spurt.</summary>
+    private static readonly TimeSpan LeadPoll = TimeSpan.FromMilliseconds(20);
     private static readonly string RobotRole = CellRoles.RoleOf(nameof(IRobot));
 
     /// <summary>The devices leased by a running probe, across every scope.</summary>
@@ -569,7 +570,10 @@ public sealed class RunScope
     /// </summary>
     public IDisposable? ArmArcOffLead(string id)
     {
-        if (!_stretchEnds.Contains(id) || Welder is not { } welder || _lastNoted is not { } target) return null;
+        // The pose this block noted, never one an earlier block noted.
+        var noted = _lastNoted;
+        _lastNoted = null;
+        if (!_stretchEnds.Contains(id) || Welder is not { } welder || noted is not { } target) return null;
         double leadMs = LeadMs(Input(RunInputKeys.StretchTimingByBlock) is { ValueKind: JsonValueKind.Object } byBlock
             && byBlock.TryGetProperty(id, out var own) ? own : Input(RunInputKeys.StretchTiming));
         return leadMs > 0 ? new ArcOffLead(this, id, welder, target, TimeSpan.FromMilliseconds(leadMs)) : null;
@@ -579,22 +583,25 @@ public sealed class RunScope
         timing is { ValueKind: JsonValueKind.Object } t && t.TryGetProperty("arcOffLeadMs", out var ms) && ms.ValueKind == JsonValueKind.Number
             ? ms.GetDouble() : 0.0;
 
-    /// <summary>Watches the arm's approach to the block's pose and switches the arc off once it is the lead away.</summary>
+    /// <summary>
+    /// Watches the arm's approach to the block's pose and switches the arc off once it is the lead
+    /// away — on a thread of its own, beside a move that holds the block's thread.
+    /// </summary>
     private sealed class ArcOffLead : IDisposable
     {
-        private readonly CancellationTokenSource _done = new();
+        private volatile bool _done;
 
         public ArcOffLead(RunScope scope, string id, IWeldingMachine welder, Pose3<double> target, TimeSpan lead) =>
-            _ = Task.Run(async () =>
+            new Thread(() =>
             {
                 Pose3<double> pose = default;
                 Point3<double>? last = null;
                 long lastAt = 0;
-                while (!_done.IsCancellationRequested && scope.Robot.TryGetActualPose(ref pose))
+                while (!_done && scope.Robot.TryGetActualPose(ref pose))
                 {
                     long now = scope.Clock.GetTimestamp();
-                    double left = Point3<double>.Distance(pose.Position, target.Position);
                     double speed = last is { } p ? Point3<double>.Distance(p, pose.Position) / scope.Clock.GetElapsedTime(lastAt, now).TotalSeconds : 0;
+                    double left = Point3<double>.Distance(pose.Position, target.Position);
                     if (speed > 0 && left / speed <= lead.TotalSeconds)
                     {
                         welder.WeldingStart = false;
@@ -603,12 +610,11 @@ public sealed class RunScope
                         return;
                     }
                     (last, lastAt) = (pose.Position, now);
-                    try { await Task.Delay(LeadPoll, _done.Token).ConfigureAwait(false); }
-                    catch (OperationCanceledException) { return; }
+                    Thread.Sleep(LeadPoll);
                 }
-            });
+            }) { IsBackground = true, Name = "arc-off-lead" }.Start();
 
-        public void Dispose() => _done.Cancel();
+        public void Dispose() => _done = true;
     }
 
     /// <summary>Switches the arc off before the run moves without an operator acting on it.</summary>

@@ -1,6 +1,6 @@
-// Stand-in for the cell's robot: an arm whose tool centre point really travels a linear move at
-// the commanded speed in real time and can be stopped part-way; the other moves end at their
-// target at once. It keeps a list of everything it was commanded.
+// Stand-in for the cell's robot: an arm whose tool centre point really travels a linear or
+// point-to-point move at the commanded speed in real time and can be stopped part-way; the other
+// moves end at their target at once. It keeps a list of everything it was commanded.
 using System.Diagnostics;
 using System.Globalization;
 using EvraNix.Automation.ProgramModel;
@@ -21,12 +21,21 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     private readonly object _gate = new();
     private readonly List<string> _commanded = [];
     private readonly double _topSpeed;
+    // The pose the arm stood at when its move in progress (toward _target, at _speed, since
+    // _since) began, or where it stands. The pose of the moment is worked out when it is read, so
+    // it does not wait for the moving thread to run.
     private Pose3<double> _pose;
+    private Pose3<double>? _target;
+    private double _speed;
+    private long _since;
     private long _stopGeneration;
     private bool _weaving;
 
-    /// <summary>An arm standing at <paramref name="home"/>; a percentage speed is of <paramref name="topSpeedMmPerSecond"/>.</summary>
-    public StandInRobot(string id, Pose3<double> home, double topSpeedMmPerSecond = 250)
+    /// <summary>
+    /// An arm standing at <paramref name="home"/>; a percentage speed is of <paramref name="topSpeedMmPerSecond"/>,
+    /// by default the 1 mm/s per percent the program model paces with.
+    /// </summary>
+    public StandInRobot(string id, Pose3<double> home, double topSpeedMmPerSecond = 100)
     {
         Id = id;
         _pose = home;
@@ -38,7 +47,27 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     /// <summary>Where the tool centre point is now.</summary>
     public Pose3<double> Pose
     {
-        get { lock (_gate) return _pose; }
+        get { lock (_gate) return At(Stopwatch.GetTimestamp()); }
+    }
+
+    /// <summary>Where the arm is at <paramref name="now"/> on its move in progress; call under the lock.</summary>
+    private Pose3<double> At(long now)
+    {
+        if (_target is not { } target)
+            return _pose;
+        Vector3<double> way = target.Position - _pose.Position;
+        double travelled = _speed * Stopwatch.GetElapsedTime(_since, now).TotalSeconds;
+        if (travelled >= way.Length)
+            return target;
+        Point3<double> at = _pose.Position + way * (travelled / way.Length);
+        return new Pose3<double>(at.X, at.Y, at.Z, target.Rx, target.Ry, target.Rz);
+    }
+
+    /// <summary>Stands the arm at <paramref name="pose"/>; call under the lock.</summary>
+    private void StandAt(Pose3<double> pose)
+    {
+        _pose = pose;
+        _target = null;
     }
 
     /// <summary>Whether a weave has begun and not ended.</summary>
@@ -54,48 +83,44 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     }
 
     /// <summary>Moves in a straight line at the commanded speed; ends early, standing where it is, when stopped.</summary>
-    public int MoveLin(Pose3<double> target, Velocity velocity)
+    public int MoveLin(Pose3<double> target, Velocity velocity) => Travel("MoveLin", target, velocity);
+
+    /// <summary>Travels to <paramref name="target"/> as <see cref="MoveLin"/> does (the stand-in has no joint space).</summary>
+    public int MovePtp(Pose3<double> target, Velocity velocity) => Travel("MovePtp", target, velocity);
+
+    private int Travel(string verb, Pose3<double> target, Velocity velocity)
     {
         double speed = velocity.Kind == VelocityKind.Percentage ? velocity.Value / 100.0 * _topSpeed : velocity.Value;
-        Point3<double> start;
         long generation;
         lock (_gate)
         {
             if (!(speed > 0) || !double.IsFinite(speed))
             {
-                _commanded.Add($"MoveLin {target} {velocity} refused ({BadSpeed})");
+                _commanded.Add($"{verb} {target} {velocity} refused ({BadSpeed})");
                 return BadSpeed;
             }
-            _commanded.Add($"MoveLin {target} {velocity}");
-            start = _pose.Position;
+            _commanded.Add($"{verb} {target} {velocity}");
+            long now = Stopwatch.GetTimestamp();
+            StandAt(At(now));
+            (_target, _speed, _since) = (target, speed, now);
             generation = _stopGeneration;
         }
 
-        Vector3<double> way = target.Position - start;
-        double distance = way.Length;
-        var clock = Stopwatch.StartNew();
         while (true)
         {
-            double travelled = speed * clock.Elapsed.TotalSeconds;
             lock (_gate)
             {
                 if (_stopGeneration != generation)
                     return 0;
-                if (travelled >= distance)
+                if (At(Stopwatch.GetTimestamp()) == target)
                 {
-                    _pose = target;
+                    StandAt(target);
                     return 0;
                 }
-                Point3<double> at = start + way * (travelled / distance);
-                _pose = new Pose3<double>(at.X, at.Y, at.Z, target.Rx, target.Ry, target.Rz);
             }
             Thread.Sleep(1);
         }
     }
-
-    /// <summary>Ends at <paramref name="target"/> at once.</summary>
-    public int MovePtp(Pose3<double> target, Velocity velocity) =>
-        Jump($"MovePtp {target} {velocity}", target);
 
     /// <summary>Ends at <paramref name="target"/> at once.</summary>
     public int MoveCircular(Pose3<double> via, Pose3<double> target, Velocity velocity) =>
@@ -136,6 +161,7 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     {
         lock (_gate)
         {
+            StandAt(At(Stopwatch.GetTimestamp()));
             _stopGeneration++;
             _commanded.Add("Stop");
         }
@@ -174,8 +200,7 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
         lock (_gate)
         {
             _commanded.Add(line);
-            if (end is { } pose)
-                _pose = pose;
+            StandAt(end ?? At(Stopwatch.GetTimestamp()));
         }
         return 0;
     }

@@ -2,6 +2,7 @@
 // robot interfaces, the velocity and weave values and the robot fault.
 using System.Globalization;
 using EvraNix.Drawing;
+using RocketWelder.SDK.Abstractions;
 
 namespace RocketWelder.SDK.Devices.Robot;
 
@@ -61,7 +62,7 @@ public sealed class WeaveProfile(
 }
 
 /// <summary>A robot that moves its tool centre point. A move returns 0, or the controller's code.</summary>
-public interface IRobot
+public interface IRobot : IDevice
 {
     int MoveLin(Pose3<double> target, Velocity velocity);
     int MovePtp(Pose3<double> target, Velocity velocity);

@@ -1,8 +1,10 @@
 // Stand-in for the device SDK (RocketWelder.SDK.Devices.Welding), which no registry serves: the
 // welder, its touch sensing and the touch-sensing faults.
+using RocketWelder.SDK.Abstractions;
+
 namespace RocketWelder.SDK.Devices.Welding;
 
-public interface IWeldingMachine
+public interface IWeldingMachine : IDevice
 {
     /// <summary>The arc switch.</summary>
     bool WeldingStart { get; set; }
