@@ -258,8 +258,12 @@ public sealed class RunScope
         });
     }
 
-    public void KeepLateral(string id, TouchProbeAxis axis, double d, bool replayed) =>
-        Keep(RunRecordKeys.KeptAxes, id, new JsonObject { ["axis"] = TouchProbeAxes.Label(axis), ["d"] = d });
+    /// <summary>A measured shift is kept; a replayed one is already in the replay inputs.</summary>
+    public void KeepLateral(string id, TouchProbeAxis axis, double d, bool replayed)
+    {
+        if (!replayed)
+            Keep(RunRecordKeys.KeptAxes, id, new JsonObject { ["axis"] = TouchProbeAxes.Label(axis), ["d"] = d });
+    }
 
     public bool TryReplayHeight(string id, out double dz)
     {

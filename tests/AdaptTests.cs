@@ -1,5 +1,6 @@
 using System.Text.Json;
 using EvraNix.Automation.ProgramModel;
+using EvraNix.Automation.StandIn;
 using EvraNix.Drawing;
 
 namespace EvraNix.Automation.Tests;
@@ -41,9 +42,9 @@ public class AdaptTests
     }
 
     /// <summary>A cell whose features A and B were slid by (3, -2) and turned by 1.5° about the origin.</summary>
-    private static TestCell Turned()
+    private static TestCell Turned(Part? part = null)
     {
-        var cell = new TestCell();
+        var cell = new TestCell(part);
         foreach (var (name, x) in new[] { ("A", 50.0), ("B", 150.0) })
         {
             var (fx, fy) = Turn(3, -2, 1.5, x, 50);
@@ -214,28 +215,44 @@ public class AdaptTests
     }
 
     [Fact]
-    public async Task SwitchedOff_ReplaysTheKeptFitOntoItsPoints()
+    public async Task SwitchedOff_ReplaysTheKeptHeightAndFit_WithoutProbingOrMeasuring()
     {
-        var first = Turned();
-        var measuring = first.Scope(Inputs(), review: Answer(AdaptReview.Accept([])));
-        await new AdaptStep("a1", ["A", "B"]).Run(measuring);
+        // Run 1 probes a top raised 2.4 mm, then adapts; its record becomes run 2's replay inputs.
+        const string probe = """
+            "t1": { "fastSpeed": {"mmPerSecond": 40}, "fineSpeed": {"mmPerSecond": 5}, "approachSpeed": {"mmPerSecond": 100},
+                    "referenceZ": 10.0, "referenceStartX": 40, "referenceStartY": 20
+            """;
+        var first = Turned(new Part(0, 200, 0, 100, 12.4, BottomZ: 0));
+        var measuring = first.Scope($$"""{ "rw.run.valueOverrides": { "a1": { "adaptPoints": ["A", "B"] }, {{probe}} } } }""",
+            review: Answer(AdaptReview.Accept([])));
+        await Load(new TouchSenseStep("t1", "S1", ["A", "B"]), measuring).Run(measuring);
+        await Load(new AdaptStep("a1", ["A", "B"]), measuring).Run(measuring);
 
-        // The second cell has no views at all: nothing is measured again.
-        var second = new TestCell();
-        var replay = second.Scope(Inputs(""", "switchedOff": true""",
-            $$""", "rw.run.replayFits": {{first.Record[RunRecordKeys.Fits]!.ToJsonString()}}"""));
-        var step = new AdaptStep("a1", ["A", "B"]);
-        step.Load(replay);
-
-        await step.Run(replay);
+        // The second cell has no views and no part: nothing is probed or measured again.
+        var second = new TestCell(new Part(0, 0, 0, 0, 0));
+        var replay = second.Scope($$"""
+            { "rw.run.valueOverrides": { "a1": { "switchedOff": true }, {{probe}}, "switchedOff": true } },
+              "rw.run.replayHeights": {{first.Record[RunRecordKeys.KeptHeights]!.ToJsonString()}},
+              "rw.run.replayFits": {{first.Record[RunRecordKeys.Fits]!.ToJsonString()}} }
+            """);
+        await Load(new TouchSenseStep("t1", "S1", ["A", "B"]), replay).Run(replay);
+        await Load(new AdaptStep("a1", ["A", "B"]), replay).Run(replay);
 
         foreach (var name in new[] { "A", "B" })
         {
             Near(measuring.Pose(name).X, measuring.Pose(name).Y, measuring.Pose(name).Z, replay.Pose(name));
             Assert.Equal(measuring.Pose(name).Rz, replay.Pose(name).Rz, 1e-6);
         }
+        Assert.Equal(12.4, replay.Pose("A").Z, 0.3);
+        Assert.Empty(second.Robot.Commanded);
         Assert.NotNull(second.Record[RunRecordKeys.ReplayedFits]!["a1"]);
         Assert.Null(second.Record[RunRecordKeys.Fits]);
+    }
+
+    private static BlockStep Load(BlockStep step, RunScope scope)
+    {
+        step.Load(scope);
+        return step;
     }
 
     [Theory]

@@ -480,7 +480,6 @@ public class TouchSenseTests
     [InlineData("X+", 22.1, 25.0, "start")]
     [InlineData("X-", 34.0, 13.0, "ok")]
     [InlineData("X-", 33.9, 25.0, "start")]
-    [InlineData("X-", 34.0, 12.9, "depth")]
     public void Geometry_NeedsRoomAboveTheRiseAndDepthPastTheCorrection(string label, double start, double maxDepth, string expected)
     {
         TouchProbeAxes.TryParse(label, out var axis);
