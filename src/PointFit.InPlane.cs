@@ -22,13 +22,8 @@ public readonly partial record struct PointFit
             return new Pose3<double>(position.X, position.Y, position.Z, pose.Rx, pose.Ry, pose.Rz);
 
         var (nx, ny, nz) = _frameRotation.Mul(0.0, 0.0, 1.0);
-        var normal = new Vector3<double>(nx, ny, nz);
-        double angle = RotationDegrees * Math.PI / 180.0;
-        var r = pose.Rotation;
-        return new Pose3<double>(position, Rotation3<double>.FromMatrix3x3(Matrix3x3<double>.FromColumns(
-            CircleGeometry.Rotate(r.Rotate(Vector3<double>.EX), normal, angle),
-            CircleGeometry.Rotate(r.Rotate(Vector3<double>.EY), normal, angle),
-            CircleGeometry.Rotate(r.Rotate(Vector3<double>.EZ), normal, angle))));
+        return new Pose3<double>(position,
+            PlaneCorrection.Turn(pose.Rotation, new Vector3<double>(nx, ny, nz), RotationDegrees * Math.PI / 180.0));
     }
 
     /// <summary>

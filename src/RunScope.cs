@@ -214,7 +214,7 @@ public sealed class RunScope
 
     public void ApplyCorrectedPose(string name, Pose3<double> pose) => SetCorrectedPose(name, pose);
 
-    public void SetTablePoseForObsoleteHandle(string name, Pose3<double> pose) => _run[name] = pose;
+    public void SetTablePoseForObsoleteHandle(string name, Pose3<double> pose) => SetCorrectedPose(name, pose);
 
     /// <summary>The pose a block heads for, under its point's name.</summary>
     public void NoteBodyPose(string name, Pose3<double> pose)
