@@ -300,21 +300,4 @@ public class BlockTests
         Assert.Equal(Math.Sqrt(5000) / (0.5 * 0.9), Percent(Assert.Single(Lines(cell, "MoveLin"))), 0.01);
         Assert.Equal(10, spin.Angle!.Value.Value, 1e-6);
     }
-
-    /// <summary>An arm with a native ring and no weaving, whose ring and arcs answer as told.</summary>
-    private sealed class PlainRobot : IRobot, IFullCircleRobot
-    {
-        private int _arcs;
-        public Func<int> Ring { get; init; } = () => 0;
-        public Func<int, int> Arc { get; init; } = _ => 0;
-        public string Id => "plain robot";
-        public int MoveLin(Pose3<double> target, Velocity velocity) => 0;
-        public int MovePtp(Pose3<double> target, Velocity velocity) => 0;
-        public int MoveCircular(Pose3<double> via, Pose3<double> target, Velocity velocity) => Arc(++_arcs);
-        public int MoveSpline(Pose3<double>[] route, Velocity velocity, SplineSmoothness smoothness) => 0;
-        public int MoveCorner(Pose3<double> entry, Pose3<double> destination, Pose3<double> exit, double radius, Velocity turn, Velocity travel) => 0;
-        public int MoveJoint(Joints joints) => 0;
-        public bool TryGetActualPose(ref Pose3<double> pose) => false;
-        public int MoveFullCircle(Pose3<double> p1, Pose3<double> p2, Velocity travel) => Ring();
-    }
 }

@@ -6,6 +6,7 @@ using EvraNix.Drawing;
 using Microsoft.Extensions.Logging;
 using RocketWelder.SDK.Abstractions;
 using RocketWelder.SDK.Devices.Motion;
+using RocketWelder.SDK.Devices.Robot;
 
 namespace EvraNix.Automation.Tests;
 
@@ -70,4 +71,21 @@ internal sealed class ListLogger : ILogger
     {
         lock (_lines) _lines.Add(formatter(state, exception));
     }
+}
+
+/// <summary>An arm that can neither weave nor stop a move on touch, with a native ring; its ring and arcs answer as told.</summary>
+internal sealed class PlainRobot : IRobot, IFullCircleRobot
+{
+    private int _arcs;
+    public Func<int> Ring { get; init; } = () => 0;
+    public Func<int, int> Arc { get; init; } = _ => 0;
+    public string Id => "plain robot";
+    public int MoveLin(Pose3<double> target, Velocity velocity) => 0;
+    public int MovePtp(Pose3<double> target, Velocity velocity) => 0;
+    public int MoveCircular(Pose3<double> via, Pose3<double> target, Velocity velocity) => Arc(++_arcs);
+    public int MoveSpline(Pose3<double>[] route, Velocity velocity, SplineSmoothness smoothness) => 0;
+    public int MoveCorner(Pose3<double> entry, Pose3<double> destination, Pose3<double> exit, double radius, Velocity turn, Velocity travel) => 0;
+    public int MoveJoint(Joints joints) => 0;
+    public bool TryGetActualPose(ref Pose3<double> pose) => false;
+    public int MoveFullCircle(Pose3<double> p1, Pose3<double> p2, Velocity travel) => Ring();
 }

@@ -149,18 +149,6 @@ public class TouchSenseTests
         public bool WeldingStart { get; set; }
     }
 
-    private sealed class PlainRobot : IRobot
-    {
-        public string Id => "plain robot";
-        public int MoveLin(Pose3<double> target, Velocity velocity) => 0;
-        public int MovePtp(Pose3<double> target, Velocity velocity) => 0;
-        public int MoveCircular(Pose3<double> via, Pose3<double> target, Velocity velocity) => 0;
-        public int MoveSpline(Pose3<double>[] route, Velocity velocity, SplineSmoothness smoothness) => 0;
-        public int MoveCorner(Pose3<double> entry, Pose3<double> destination, Pose3<double> exit, double radius, Velocity turn, Velocity travel) => 0;
-        public int MoveJoint(Joints joints) => 0;
-        public bool TryGetActualPose(ref Pose3<double> pose) => true;
-    }
-
     [Theory]
     [InlineData(true, "does not support touch sensing.")]
     [InlineData(false, "cannot stop a move on touch.")]
