@@ -74,7 +74,7 @@ async Task<JsonObject> RunAsync(string runId, string inputs)
     Console.WriteLine($"=== {runId}");
     var logger = new ConsoleLogger();
     var context = new StandInProgramContext(new RunId(runId), logger, false,
-        robot, welder, new StandInPositioner("positioner", tilt), new StandInTrack("track", slide), views);
+        robot, welder, new StandInPositioner(tilt), new StandInTrack(slide), views);
     var record = new JsonObject();
     int commandedBefore = robot.Commanded.Count;
     var scope = new RunScope(context, points, JsonDocument.Parse(inputs).RootElement, record,

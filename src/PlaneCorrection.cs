@@ -67,7 +67,7 @@ public sealed record PlaneFitOptions
 public sealed class PlaneCorrection
 {
     /// <summary>The probes must spread at least this far, in millimetres, about their centroid.</summary>
-    public const double MinBaselineMm = 1.0;
+    private const double MinBaselineMm = 1.0;
 
     private readonly double _tiltSigmaDegrees;
 

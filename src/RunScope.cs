@@ -191,8 +191,7 @@ public sealed class RunScope
     {
         if (!_taughtAxes.TryGetValue(name, out var axes)) return null;
         var j = axes.Where(a => a.DeviceRole == RobotRole).Select(a => a.Value).ToArray();
-        if (j.Length == 0) return null;
-        Array.Resize(ref j, 6);
+        if (j.Length != 6) return null;
         return new Joints(j[0], j[1], j[2], j[3], j[4], j[5]);
     }
 
@@ -537,7 +536,7 @@ public sealed class RunScope
         Diagnostics.LogInformation("run {RunId}: paused before block {BlockId}", Context.RunId, id);
         var moving = _moving.ToArray();
         foreach (var (axis, _) in moving)
-            await axis.StopAsync(RunToken).ConfigureAwait(false);
+            await AxisCommands.ExecuteAsync(axis, AxisOperation.Stop, 0, 0, false, RunToken).ConfigureAwait(false);
         while (Paused)
             await Task.Delay(PausePoll, RunToken).ConfigureAwait(false);
         foreach (var (_, move) in moving)
@@ -690,7 +689,7 @@ public sealed class RunScope
     private void StopMoving()
     {
         foreach (var axis in _moving.Keys)
-            _ = axis.StopAsync(CancellationToken.None);
+            _ = AxisCommands.ExecuteAsync(axis, AxisOperation.Stop, 0, 0, false, CancellationToken.None);
         _moving.Clear();
     }
 

@@ -10,7 +10,7 @@ namespace EvraNix.Automation.ProgramModel;
 public static class TouchSensingHoldOff
 {
     /// <summary>How long the welder may take to confirm touch sensing off.</summary>
-    public static readonly TimeSpan Bound = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(1);
 
     private static readonly TimeSpan Poll = TimeSpan.FromMilliseconds(5);
 

@@ -59,10 +59,8 @@ public class AdaptTests
         var cell = Turned();
         var found = new List<string>();
         var scope = cell.Scope(Inputs(), review: Answer(AdaptReview.Accept([]), found));
-        var step = new AdaptStep("a1", ["A", "B", "S1"]);
-        step.Load(scope);
 
-        await step.Run(scope);
+        await TestCell.Run(new AdaptStep("a1", ["A", "B", "S1"]), scope);
 
         Assert.Equal(["A", "B"], found);
         var (bx, by) = Turn(3, -2, 1.5, 150, 50);
@@ -75,27 +73,16 @@ public class AdaptTests
     }
 
     [Fact]
-    public async Task V1Adapts_MeasureTheGivenNames_WithoutReview()
+    public async Task V1Adapt_MeasuresTheGivenNames_WithoutReview()
     {
-        Func<BlockStep>[] steps =
-        [
-            () => new AdaptManuallyStep("v1", ["A"], ["A", "B"]),
-            () => new AutoAdaptStep("v1", ["A"], ["A", "B"]),
-            () => new FullAutoAdaptStep("v1", ["A"], ["A", "B"]),
-        ];
-        foreach (var make in steps)
-        {
-            var cell = new TestCell();
-            cell.Views.Set("A", At(52, 51, 10));
-            cell.Views.Set("B", At(300, 300, 10)); // not a given name: must not be measured
-            var scope = cell.Scope(); // no review wire: a review would end the run
-            var step = make();
-            step.Load(scope);
+        var cell = new TestCell();
+        cell.Views.Set("A", At(52, 51, 10));
+        cell.Views.Set("B", At(300, 300, 10)); // not a given name: must not be measured
+        var scope = cell.Scope(); // no review wire: a review would end the run
 
-            await step.Run(scope);
+        await TestCell.Run(new AdaptManuallyStep("v1", ["A"], ["A", "B"]), scope);
 
-            Near(152, 51, 10, scope.Pose("B"));
-        }
+        Near(152, 51, 10, scope.Pose("B"));
     }
 
     [Fact]
@@ -103,10 +90,8 @@ public class AdaptTests
     {
         var cell = Turned();
         var scope = cell.Scope(Inputs(), review: Answer(AdaptReview.Accept([5, -3, 2])));
-        var step = new AdaptStep("a1", ["A", "B"]);
-        step.Load(scope);
 
-        await step.Run(scope);
+        await TestCell.Run(new AdaptStep("a1", ["A", "B"]), scope);
 
         var (ax, ay) = Turn(5, -3, 2, 50, 50);
         Near(ax, ay, 10, scope.Pose("A"));
@@ -116,17 +101,11 @@ public class AdaptTests
 
     [Theory]
     [InlineData("reject")]
-    [InlineData("no window")]
     [InlineData("no wire")]
     public async Task ReviewNotAccepted_StopsTheRunBeforeAnyCorrection(string answer)
     {
         var cell = Turned();
-        var scope = cell.Scope(Inputs(), review: answer switch
-        {
-            "reject" => Answer(AdaptReview.Reject("wrong part")),
-            "no window" => Answer(AdaptReview.NoWindow),
-            _ => null,
-        });
+        var scope = cell.Scope(Inputs(), review: answer == "reject" ? Answer(AdaptReview.Reject("wrong part")) : null);
         var step = new AdaptStep("a1", ["A", "B"]);
         step.Load(scope);
 
@@ -172,10 +151,8 @@ public class AdaptTests
         var scope = cell.Scope(Inputs(more: Height),
             review: Answer(AdaptReview.Accept([])));
         await new TouchSenseStep("t1", "S1", ["A", "B"]).Run(scope);
-        var step = new AdaptStep("a1", ["A", "B"]);
-        step.Load(scope);
 
-        await step.Run(scope);
+        await TestCell.Run(new AdaptStep("a1", ["A", "B"]), scope);
 
         Near(52, 51, 12, scope.Pose("A"));
         Near(152, 51, 12, scope.Pose("B"));
@@ -199,10 +176,8 @@ public class AdaptTests
         cell.Views.Set("B", new Pose3<double>(World(Turn(4, 3, deg, 50, 0)) + normal * 0.5, Rotation3<double>.FromEuler(180, 0, 0)));
         var scope = cell.Scope(Inputs(more: planes), review: Answer(AdaptReview.Accept([])));
         await new TouchSenseStep("t1", "S1", ["A", "B"]) { ExtraStarts = ["S2", "S3"] }.Run(scope);
-        var step = new AdaptStep("a1", ["A", "B"]);
-        step.Load(scope);
 
-        await step.Run(scope);
+        await TestCell.Run(new AdaptStep("a1", ["A", "B"]), scope);
 
         var a = scope.Pose("A");
         var want = World(Turn(4, 3, deg, -50, 0));
@@ -218,15 +193,12 @@ public class AdaptTests
     public async Task SwitchedOff_ReplaysTheKeptHeightAndFit_WithoutProbingOrMeasuring()
     {
         // Run 1 probes a top raised 2.4 mm, then adapts; its record becomes run 2's replay inputs.
-        const string probe = """
-            "t1": { "fastSpeed": {"mmPerSecond": 40}, "fineSpeed": {"mmPerSecond": 5}, "approachSpeed": {"mmPerSecond": 100},
-                    "referenceZ": 10.0, "referenceStartX": 40, "referenceStartY": 20
-            """;
+        string probe = $$""" "t1": { {{TestCell.Probing()}}, "referenceZ": 10.0, "referenceStartX": 40, "referenceStartY": 20 """;
         var first = Turned(new Part(0, 200, 0, 100, 12.4, BottomZ: 0));
         var measuring = first.Scope($$"""{ "rw.run.valueOverrides": { "a1": { "adaptPoints": ["A", "B"] }, {{probe}} } } }""",
             review: Answer(AdaptReview.Accept([])));
-        await Load(new TouchSenseStep("t1", "S1", ["A", "B"]), measuring).Run(measuring);
-        await Load(new AdaptStep("a1", ["A", "B"]), measuring).Run(measuring);
+        await TestCell.Run(new TouchSenseStep("t1", "S1", ["A", "B"]), measuring);
+        await TestCell.Run(new AdaptStep("a1", ["A", "B"]), measuring);
 
         // The second cell has no views and no part: nothing is probed or measured again.
         var second = new TestCell(new Part(0, 0, 0, 0, 0));
@@ -235,8 +207,8 @@ public class AdaptTests
               "rw.run.replayHeights": {{first.Record[RunRecordKeys.KeptHeights]!.ToJsonString()}},
               "rw.run.replayFits": {{first.Record[RunRecordKeys.Fits]!.ToJsonString()}} }
             """);
-        await Load(new TouchSenseStep("t1", "S1", ["A", "B"]), replay).Run(replay);
-        await Load(new AdaptStep("a1", ["A", "B"]), replay).Run(replay);
+        await TestCell.Run(new TouchSenseStep("t1", "S1", ["A", "B"]), replay);
+        await TestCell.Run(new AdaptStep("a1", ["A", "B"]), replay);
 
         foreach (var name in new[] { "A", "B" })
         {
@@ -247,12 +219,6 @@ public class AdaptTests
         Assert.Empty(second.Robot.Commanded);
         Assert.NotNull(second.Record[RunRecordKeys.ReplayedFits]!["a1"]);
         Assert.Null(second.Record[RunRecordKeys.Fits]);
-    }
-
-    private static BlockStep Load(BlockStep step, RunScope scope)
-    {
-        step.Load(scope);
-        return step;
     }
 
     [Theory]

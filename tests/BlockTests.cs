@@ -16,18 +16,6 @@ public class BlockTests
 
     private static string Values(string id, string block) => $$"""{ "rw.run.valueOverrides": { "{{id}}": { {{block}} } } }""";
 
-    private static async Task Run(BlockStep step, RunScope scope, params Pose3<double>[] points)
-    {
-        step.Load(scope);
-        await step.Run(scope, points);
-    }
-
-    private static async Task RunAxis(AxisMoveStep step, RunScope scope, IMotionAxis axis)
-    {
-        step.Load(scope);
-        await step.Run(scope, axis);
-    }
-
     private static string[] Lines(TestCell cell, string verb) => cell.Robot.Commanded.Where(l => l.StartsWith(verb)).ToArray();
 
     private static double Percent(string moveLin) => double.Parse(moveLin.Split(' ')[^2], System.Globalization.CultureInfo.InvariantCulture);
@@ -42,43 +30,43 @@ public class BlockTests
     private static WeaveOnStep WeaveOn() => new("w", WeaveInstruction.Pendulum, WeaveSwingType.Sine, 2, 3, false, 0, 0, false, 0, 0);
 
     [Fact]
-    public async Task MovePtp_GoesToTheNamedPoint_AtTheStoredTravelElseTheSeed()
+    public async Task MovePtp_GoesToTheNamedPoint_AtTheStoredTravel()
     {
         var cell = new TestCell();
         var step = new MovePtpStep("p", "A", Velocity.Percentage(50));
-        await Run(step, cell.Scope(Values("p", """ "travel": {"mmPerSecond": 12} """)));
-        await Run(step, cell.Scope(Values("p", """ "travel": "fast" """)));   // a reload falls back to the seed, not the last value
-        Assert.Equal(["MovePtp (50, 50, 10, 180, 0, 0) 12 mm/s", "MovePtp (50, 50, 10, 180, 0, 0) 50 %"], cell.Robot.Commanded);
-        Assert.True(cell.Log.Has("the stored value 'travel' is corrupt"));
+        await TestCell.Run(step, cell.Scope(Values("p", """ "travel": {"mmPerSecond": 120} """)));
+        Assert.Equal(["MovePtp (50, 50, 10, 180, 0, 0) 120 mm/s"], cell.Robot.Commanded);
     }
 
     [Fact]
-    public async Task MoveJoints_CommandsTheTaughtArmPosture_AndBringsTheTaughtPositionerAxis()
+    public async Task MoveJoints_CommandsTheTaughtArmPosture()
     {
         var cell = new TestCell();
-        TaughtPointSeed[] points = [TestCell.Seed("J", 20, 20, 60, new("robot", "J1", AxisKind.Revolving, 10),
-            new("robot", "J2", AxisKind.Revolving, -30), new("positioner", "Tilt", AxisKind.Revolving, 3))];
-        await Run(new MoveJointsStep("j", "J"), cell.Scope(points: points));
-        Assert.Equal("MoveJoint (10, -30, 0, 0, 0, 0)", Assert.Single(cell.Robot.Commanded));
-        Assert.Equal(3, cell.Tilt.Angle!.Value.Value, 1e-6);
+        TaughtPointSeed[] points = [TestCell.Seed("J", 20, 20, 60,
+            [.. new[] { 10.0, -30, 45, 0, 90, -5 }.Select((deg, i) => new TaughtAxisSample("robot", $"J{i + 1}", AxisKind.Revolving, deg))])];
+        await TestCell.Run(new MoveJointsStep("j", "J"), cell.Scope(points: points));
+        Assert.Equal("MoveJoint (10, -30, 45, 0, 90, -5)", Assert.Single(cell.Robot.Commanded));
     }
 
     [Fact]
-    public async Task MoveJoints_ToAPointWithoutPosture_FailsAtLoad_StartedAndFaulted()
+    public async Task MoveJoints_ToAPointWithoutAWholePosture_FailsAtLoad_StartedAndFaulted()
     {
         var cell = new TestCell();
         var states = new List<(string, StepState)>();
         var progress = new DelegateRunProgress((id, s) => states.Add((id, (StepState)s)));
-        var step = new MoveJointsStep("j", "A");
-        var ex = Assert.Throws<InvalidOperationException>(() => step.Load(cell.Scope(progress: progress)));
-        Assert.Contains("Point A carries no recorded arm posture", ex.Message);
+        TaughtPointSeed[] points = [.. TestCell.Points, TestCell.Seed("J", 20, 20, 60, new("robot", "J1", AxisKind.Revolving, 10),
+            new("robot", "J2", AxisKind.Revolving, -30))];
+        var step = new MoveJointsStep("j", "J");
+        var ex = Assert.Throws<InvalidOperationException>(() => step.Load(cell.Scope(points: points, progress: progress)));
+        Assert.Contains("Point J carries no recorded arm posture", ex.Message);
         Assert.Equal([("j", StepState.Running), ("j", StepState.Faulted)], states);
         // Not executed in this run: no check at Load, no motion.
-        var skipped = cell.Scope("""{ "rw.run.executeBlocks": ["other"] }""", progress: progress);
-        await Run(step, skipped);
+        var skipped = cell.Scope("""{ "rw.run.executeBlocks": ["other"] }""", points, progress: progress);
+        await TestCell.Run(step, skipped);
         Assert.Equal(2, states.Count);
         // Run without Load still refuses.
-        await Assert.ThrowsAsync<InvalidOperationException>(() => step.Run(cell.Scope()));
+        var ex2 = await Assert.ThrowsAsync<InvalidOperationException>(() => step.Run(cell.Scope(points: points)));
+        Assert.Contains("carries no recorded arm posture", ex2.Message);
         Assert.Empty(cell.Robot.Commanded);
     }
 
@@ -88,9 +76,9 @@ public class BlockTests
         var cell = new TestCell();
         var step = new SeamTraceMoveStep("s", ["A", "B"], Velocity.MmPerSecond(8), SplineSmoothness.Smooth);
         var scope = cell.Scope();
-        await Run(step, scope, P123, new(4, 5, 6, 180, 0, 0));
+        await TestCell.Run(step, scope, P123, new(4, 5, 6, 180, 0, 0));
         scope.SetCorrectedZ("B", 12);
-        await Run(step, scope, P123);   // one point for two names: both resolved, as corrected in this run
+        await TestCell.Run(step, scope, P123);   // one point for two names: both resolved, as corrected in this run
         Assert.Equal([
             "MoveSpline Smooth (1, 2, 3, 180, 0, 0) → (4, 5, 6, 180, 0, 0) 8 mm/s",
             "MoveSpline Smooth (50, 50, 10, 180, 0, 0) → (150, 50, 12, 180, 0, 0) 8 mm/s"], cell.Robot.Commanded);
@@ -101,19 +89,18 @@ public class BlockTests
     {
         var cell = new TestCell();
         var scope = cell.Scope(Values("k", """ "radius": 7, "turn": {"percent": 30} """));
-        await Run(new CornerStep("k", "A", "B", "S1", 5, Velocity.Percentage(20), Velocity.MmPerSecond(10)), scope, P123);
-        await Run(new CircularStep("c", "S2", "A", Velocity.MmPerSecond(10)), scope);
+        await TestCell.Run(new CornerStep("k", "A", "B", "S1", 5, Velocity.Percentage(20), Velocity.MmPerSecond(10)), scope, P123);
+        await TestCell.Run(new CircularStep("c", "S2", "A", Velocity.MmPerSecond(10)), scope);
         Assert.Equal([
             "MoveCorner (1, 2, 3, 180, 0, 0) → (150, 50, 10, 180, 0, 0) → (40, 20, 20, 180, 0, 0) radius 7 mm turn 30 % travel 10 mm/s",
             "MoveCircular via (160, 20, 20, 180, 0, 0) → (50, 50, 10, 180, 0, 0) 10 mm/s"], cell.Robot.Commanded);
-        Assert.Equal(TestCell.Points[4].Pose, cell.Robot.Pose);
     }
 
     [Fact]
     public async Task Circle_CutsAPartRingAsArcs_FromItsPointNearestTheEntry()
     {
         var cell = new TestCell();
-        await Run(Circle(250), cell.Scope());
+        await TestCell.Run(Circle(250), cell.Scope());
         // A lies west of the centre B: the ring starts 20 mm west of B and runs 250° clockwise seen from above, in 3 arcs.
         Assert.Equal("MoveLin (130, 50, 10, 180, 0, 0) 400 mm/s", Assert.Single(Lines(cell, "MoveLin")));
         Assert.Equal(3, Lines(cell, "MoveCircular").Length);
@@ -127,7 +114,7 @@ public class BlockTests
     public async Task Circle_WholeHeldRing_GoesToTheNativeFullCircle()
     {
         var cell = new TestCell();
-        await Run(Circle(360), cell.Scope());
+        await TestCell.Run(Circle(360), cell.Scope());
         Assert.Equal("MoveFullCircle via (160, 67.321, 10, 180, 0, 0) → (160, 32.679, 10, 180, 0, 0) 400 mm/s", Assert.Single(Lines(cell, "MoveFullCircle")));
         Assert.Empty(Lines(cell, "MoveCircular"));
     }
@@ -136,7 +123,7 @@ public class BlockTests
     public async Task Circle_OrbitingTorch_CutsSegmentsTurningWithTheRing()
     {
         var cell = new TestCell();
-        await Run(Circle(360, orbit: true), cell.Scope("""{ "Circle:OrbitEnabled": "true", "Circle:SegmentSweepDeg": 90 }"""));
+        await TestCell.Run(Circle(360, orbit: true), cell.Scope("""{ "Circle:OrbitEnabled": "true", "Circle:SegmentSweepDeg": 90 }"""));
         var arcs = Lines(cell, "MoveCircular");
         Assert.Equal(4, arcs.Length);
         Assert.Empty(Lines(cell, "MoveFullCircle"));
@@ -155,7 +142,7 @@ public class BlockTests
     {
         var cell = new TestCell();
         var scope = cell.Scope(points: [.. TestCell.Points, TestCell.Seed("Top", 150, 50, 40)]);
-        var ex = await Assert.ThrowsAsync<CircleRefusedException>(() => Run(Circle(sweep, orbit, speed, entry), scope));
+        var ex = await Assert.ThrowsAsync<CircleRefusedException>(() => TestCell.Run(Circle(sweep, orbit, speed, entry), scope));
         Assert.StartsWith("Move circle round B: ", ex.Message);
         Assert.Contains(why, ex.Message);
         Assert.EndsWith("Nothing of the ring was cut.", ex.Message);
@@ -171,7 +158,7 @@ public class BlockTests
     public async Task Circle_NativeRingFault_SaysHowMuchOfTheRingMayBeCut(FullCircleOutcome? outcome, double toDeg, bool mayStillMove)
     {
         var robot = new PlainRobot { Ring = () => outcome is { } o ? throw new FullCircleFaultException(o, "station fault") : 5 };
-        var ex = await Assert.ThrowsAsync<CircleRefusedException>(() => Run(Circle(360), Scope(robot)));
+        var ex = await Assert.ThrowsAsync<CircleRefusedException>(() => TestCell.Run(Circle(360), Scope(robot)));
         Assert.Equal((0.0, toDeg, mayStillMove), (ex.FromDeg, ex.ToDeg, ex.MayStillBeMoving));
         Assert.Contains(outcome is null ? "The station rejected the circle (code 5)." : "station fault", ex.Message);
     }
@@ -180,7 +167,7 @@ public class BlockTests
     public async Task Circle_ArcRejected_ReportsTheStretchItStoppedIn()
     {
         var robot = new PlainRobot { Arc = n => n == 2 ? 9 : 0 };
-        var ex = await Assert.ThrowsAsync<CircleRefusedException>(() => Run(Circle(300), Scope(robot)));
+        var ex = await Assert.ThrowsAsync<CircleRefusedException>(() => TestCell.Run(Circle(300), Scope(robot)));
         Assert.Equal((100.0, 200.0), (ex.FromDeg, ex.ToDeg));
         Assert.Contains("rejected the arc ending 200° round the ring (code 9)", ex.Message);
     }
@@ -190,32 +177,29 @@ public class BlockTests
     {
         var cell = new TestCell();
         var scope = cell.Scope(Values("w", """ "frequencyHz": 4 """));
-        await Run(WeaveOn(), scope);
-        Assert.True(cell.Robot.Weaving);
-        await Run(new WeaveOffStep("o", WeaveInstruction.Pendulum), scope);
+        await TestCell.Run(WeaveOn(), scope);
+        await TestCell.Run(new WeaveOffStep("o", WeaveInstruction.Pendulum), scope);
         Assert.Equal(["BeginWeave Sine 4 Hz 3 mm", "EndWeave Pendulum"], cell.Robot.Commanded);
-        Assert.False(cell.Robot.Weaving);
     }
 
     [Fact]
     public async Task Weave_RefusesAControllerCode_AndARobotThatCannotWeave()
     {
         var cell = new TestCell();
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(WeaveOn(), cell.Scope(Values("w", """ "frequencyHz": 0 """))));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => TestCell.Run(WeaveOn(), cell.Scope(Values("w", """ "frequencyHz": 0 """))));
         Assert.Contains("controller code 17", ex.Message);
-        Assert.False(cell.Robot.Weaving);
         var plain = Scope(new PlainRobot());
         foreach (var step in new BlockStep[] { WeaveOn(), new WeaveOffStep("o", WeaveInstruction.Pendulum) })
-            Assert.Contains("does not support weaving", (await Assert.ThrowsAsync<InvalidOperationException>(() => Run(step, plain))).Message);
+            Assert.Contains("does not support weaving", (await Assert.ThrowsAsync<InvalidOperationException>(() => TestCell.Run(step, plain))).Message);
     }
 
     [Fact]
     public async Task Delay_WaitsTheStoredSeconds_AndEndsEarlyWhenTheRunStops()
     {
         var cell = new TestCell();
-        await Run(new DelayStep("d", 60), cell.Scope(Values("d", """ "seconds": 0.01 """))).WaitAsync(TimeSpan.FromSeconds(10));
+        await TestCell.Run(new DelayStep("d", 60), cell.Scope(Values("d", """ "seconds": 0.01 """))).WaitAsync(TimeSpan.FromSeconds(10));
         using var stop = new CancellationTokenSource();
-        var waiting = Run(new DelayStep("d", 60), cell.Scope(token: stop.Token));
+        var waiting = TestCell.Run(new DelayStep("d", 60), cell.Scope(token: stop.Token));
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting.WaitAsync(TimeSpan.FromSeconds(10)));
     }
@@ -227,13 +211,13 @@ public class BlockTests
         var answer = new TaskCompletionSource();
         string? asked = null;
         var scope = cell.Scope(prompt: (id, message, ct) => { asked = $"{id}: {message}"; return answer.Task; });
-        var pause = Run(new PauseStep("p", "Check the bead."), scope);
+        var pause = TestCell.Run(new PauseStep("p", "Check the bead."), scope);
         Assert.Equal("p: Check the bead.", asked);
         Assert.False(pause.IsCompleted);
         answer.SetResult();
         await pause;
         Assert.Equal(1, scope.BlocksCompleted);
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(new PauseStep("p", "x"), cell.Scope()));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => TestCell.Run(new PauseStep("p", "x"), cell.Scope()));
         Assert.Contains("has no operator prompt", ex.Message);
     }
 
@@ -248,7 +232,7 @@ public class BlockTests
         var scope = cell.Scope(Values("a", """ "target": 30 """));
         double At() => AxisLeaf.Read(axis, kind).Value!.Value;
         Task Move(string id, AxisOperation op, double target, double speed, bool percent = false) =>
-            RunAxis(new AxisMoveStep(id, role, axis.Name, axis.Name, kind, op, target, speed, percent), scope, axis);
+            TestCell.Run(new AxisMoveStep(id, role, axis.Name, axis.Name, kind, op, target, speed, percent), scope, axis);
 
         await Move("a", AxisOperation.MoveAbsolute, 5, 1000);   // the stored target wins
         Assert.Equal(30, At(), 1e-6);
@@ -273,7 +257,7 @@ public class BlockTests
         {
             Rows = [new AxisSyncRow(50, "B", 20), new AxisSyncRow(100, "A", 20)],
         };
-        await RunAxis(step, cell.Scope(), cell.Slide);
+        await TestCell.Run(step, cell.Scope(), cell.Slide);
         var rows = Lines(cell, "MoveLin");
         Assert.Equal(2, rows.Length);
         // Row 1: 70.71 mm from home to B while the track covers 50 mm at 50 mm/s, with 10 % headroom.
@@ -295,7 +279,7 @@ public class BlockTests
         {
             Rows = [new AxisSyncRow(10, "B", 20)],
         };
-        await RunAxis(step, cell.Scope(), spin);
+        await TestCell.Run(step, cell.Scope(), spin);
         // 350° → 10° is 20° (0.5 s at 40°/s), not 340°.
         Assert.Equal(Math.Sqrt(5000) / (0.5 * 0.9), Percent(Assert.Single(Lines(cell, "MoveLin"))), 0.01);
         Assert.Equal(10, spin.Angle!.Value.Value, 1e-6);

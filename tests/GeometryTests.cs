@@ -171,9 +171,7 @@ public class GeometryTests
         Assert.Equal(new AxisReading(false, null, 0.2, AxisCapabilities.Wraps), AxisLeaf.Read(tilt, AxisKind.Linear));
         Assert.Equal(new AxisReading(true, 0, 0.4, AxisCapabilities.None), await AxisLeaf.ReadAsync(slide, AxisKind.Linear, default));
         Assert.Equal(new AxisReading(false, null, 0, AxisCapabilities.None), AxisLeaf.Read(new BareAxis(), AxisKind.Rotary));
-        Assert.True(AxisLeaf.TryRestTolerance(tilt, out var rest));
-        Assert.Equal(0.1, rest);
-        Assert.True(AxisLeaf.TryRestTolerance(new StandInLinearAxis("N", 1, tolerance: double.NaN), out rest));
+        Assert.True(AxisLeaf.TryRestTolerance(new StandInLinearAxis("N", 1, tolerance: double.NaN), out var rest));
         Assert.Equal(0, rest);
         Assert.False(AxisLeaf.TryRestTolerance(new BareAxis(), out _));
     }

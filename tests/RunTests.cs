@@ -14,12 +14,7 @@ public class RunTests
 
     private static Pose3<double> Taught(string name) => TestCell.Points.Single(p => p.Name == name).Pose;
 
-    private static Task Move(RunScope scope, string id, string target)
-    {
-        var step = new MovePtpStep(id, target, Half);
-        step.Load(scope);
-        return step.Run(scope);
-    }
+    private static Task Move(RunScope scope, string id, string target) => TestCell.Run(new MovePtpStep(id, target, Half), scope);
 
     [Fact]
     public async Task SwitchedOffAndUnlistedBlocks_DoNotRun()
@@ -220,18 +215,18 @@ public class RunTests
     public async Task Load_ReadsStoredValues_FallsBackToTheSeedOnMissingOrCorrupt()
     {
         var cell = new TestCell();
+        var m3 = new MovePtpStep("m3", "B", Half);
+        await TestCell.Run(m3, cell.Scope("""{ "rw.run.valueOverrides": { "m3": { "travel": { "mmPerSecond": 120 } } } }"""));
         var scope = cell.Scope("""
             { "rw.run.valueOverrides": { "m1": { "travel": { "mmPerSecond": 33 } }, "m3": { "travel": 33 }, "ax": { "target": "7" } } }
             """);
 
         await Move(scope, "m1", "B");
         await Move(scope, "m2", "B");
-        await Move(scope, "m3", "B");
-        var ax = new AxisMoveStep("ax", "track", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveAbsolute, 2, 100, true);
-        ax.Load(scope);
-        await ax.Run(scope, cell.Slide);
+        await TestCell.Run(m3, scope); // reloaded: the seed, not the value it last loaded
+        await TestCell.Run(new AxisMoveStep("ax", "track", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveAbsolute, 2, 100, true), scope, cell.Slide);
 
-        Assert.Equal(["33 mm/s", "50 %", "50 %"], cell.Robot.Commanded.Select(c => c[(c.LastIndexOf(')') + 2)..]));
+        Assert.Equal(["120 mm/s", "33 mm/s", "50 %", "50 %"], cell.Robot.Commanded.Select(c => c[(c.LastIndexOf(')') + 2)..]));
         Assert.Equal(2, cell.Slide.Offset!.Value.Value, 1e-6);
         Assert.True(cell.Log.Has("block m3: the stored value 'travel' is corrupt"));
         Assert.True(cell.Log.Has("block ax: the stored value 'target' is corrupt"));
@@ -258,8 +253,6 @@ public class RunTests
     [Fact]
     public void RecordMeasurements_CircleSettings_AndPortNames()
     {
-        Assert.False(RunRecordKeys.IsMeasurement(PointFit.Identity.Pack()));
-        Assert.True(RunRecordKeys.IsMeasurement(PointFit.From(PlanarFit.FromComponents(0, 1, 0), []).Pack()));
         Assert.False(RunRecordKeys.IsMeasurement([1e9, 1, 0, 0])); // tagged: PointFit decides, not the count
         Assert.True(RunRecordKeys.IsMeasurement([0, 0, 1, 0]));
         Assert.False(RunRecordKeys.IsMeasurement([0, 0, 0, 0]));

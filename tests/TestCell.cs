@@ -31,7 +31,7 @@ internal sealed class TestCell
         Tilt = new StandInRotaryAxis("Tilt", 90);
         Slide = new StandInLinearAxis("Slide", 200);
         Context = new StandInProgramContext(new RunId("test"), Log, dryRun, Robot, Welder,
-            new StandInPositioner("positioner", Tilt), new StandInTrack("track", Slide), Views);
+            new StandInPositioner(Tilt), new StandInTrack(Slide), Views);
     }
 
     public StandInRobot Robot { get; }
@@ -45,6 +45,26 @@ internal sealed class TestCell
 
     public static TaughtPointSeed Seed(string name, double x, double y, double z, params TaughtAxisSample[] axes) =>
         new(name, name, 0, name, new Pose3<double>(x, y, z, 180, 0, 0)) { Axes = axes };
+
+    /// <summary>
+    /// The stored speeds of a touch sense that must complete on a loaded machine: a fast pass whose
+    /// stop, even 400 ms late, is cleared by the retract, and a quick approach between starts.
+    /// </summary>
+    public static string Probing(double fast = 10) =>
+        $$""" "fastSpeed": {"mmPerSecond": {{fast}}}, "fineSpeed": {"mmPerSecond": 5}, "approachSpeed": {"mmPerSecond": 400}, "retractMm": 5 """;
+
+    /// <summary>Loads <paramref name="step"/> and runs it, as an emitted program does.</summary>
+    public static async Task Run(BlockStep step, RunScope scope, params Pose3<double>[] points)
+    {
+        step.Load(scope);
+        await step.Run(scope, points);
+    }
+
+    public static async Task Run(AxisMoveStep step, RunScope scope, IMotionAxis axis)
+    {
+        step.Load(scope);
+        await step.Run(scope, axis);
+    }
 
     /// <summary>A run over this cell with the given run inputs (JSON).</summary>
     public RunScope Scope(string inputs = "{}", IReadOnlyList<TaughtPointSeed>? points = null, AdaptReviewWire? review = null,

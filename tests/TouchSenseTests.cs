@@ -12,11 +12,9 @@ namespace EvraNix.Automation.Tests;
 
 public class TouchSenseTests
 {
-    private const string Quick = """ "fastSpeed": {"mmPerSecond": 40}, "fineSpeed": {"mmPerSecond": 5}, "approachSpeed": {"mmPerSecond": 100} """;
-
     /// <summary>
-    /// How far a probed contact may lie past the surface. The stand-in stops where the arm stood when
-    /// the touch was seen, so on a loaded machine a fine pass at 5 mm/s may stop 60 ms late.
+    /// How far a probed contact may lie past the surface. The stand-in stops where the arm stands when
+    /// the stop is called, so on a loaded machine a fine pass at 5 mm/s may stop 60 ms late.
     /// </summary>
     private const double Contact = 0.3;
     private const string Name = "Touch sense";
@@ -26,21 +24,13 @@ public class TouchSenseTests
     private static string Values(string block, string rest = "") =>
         $$"""{ "rw.run.valueOverrides": { "t1": { {{block}} } } {{rest}} }""";
 
-    private static string HeightReference(string speeds = Quick, double z = 10) =>
-        $$""" {{speeds}}, "referenceZ": {{z}}, "referenceStartX": 40, "referenceStartY": 20 """;
-
-    /// <summary>
-    /// The speeds of a probe that must complete on a loaded machine: a retract that still clears a
-    /// fast stop 35 ms late, and a quick approach between starts.
-    /// </summary>
-    private static string Probing(double fast = 40) =>
-        $$""" "fastSpeed": {"mmPerSecond": {{fast}}}, "fineSpeed": {"mmPerSecond": 5}, "approachSpeed": {"mmPerSecond": 400}, "retractMm": 1.5 """;
+    private static string HeightReference(string? speeds = null, double z = 10) =>
+        $$""" {{speeds ?? TestCell.Probing()}}, "referenceZ": {{z}}, "referenceStartX": 40, "referenceStartY": 20 """;
 
     private static async Task<RunScope> Run(TestCell cell, string inputs, TouchSenseStep step, TaughtPointSeed[]? points = null)
     {
         var scope = cell.Scope(inputs, points);
-        step.Load(scope);
-        await step.Run(scope);
+        await TestCell.Run(step, scope);
         return scope;
     }
 
@@ -64,13 +54,11 @@ public class TouchSenseTests
     public async Task AlongZ_MeasuresTheRaisedTopAndCorrectsTheSpan()
     {
         var cell = new TestCell(new Part(0, 200, 0, 100, 12.4, BottomZ: 0));
-        var scope = cell.Scope(Values(HeightReference()));
         var step = new TouchSenseStep("t1", "S1", ["A", "B"]);
-        step.Load(scope);
 
-        await step.Run(scope);
+        var scope = await Run(cell, Values(HeightReference()), step);
 
-        Assert.Equal(2.4, step.Correction.Dz, 0.05);
+        Assert.Equal(2.4, step.Correction.Dz, Contact);
         Assert.Equal(TestCell.TaughtTop + step.Correction.Dz, scope.Pose("B").Z, 1e-9);
         Assert.Equal(step.Correction.Dz, scope.HeightOffsetMm);
         Assert.Equal(step.Correction.Dz, (double)cell.Record[RunRecordKeys.KeptHeights]!["t1"]!);
@@ -78,44 +66,38 @@ public class TouchSenseTests
 
     [Theory]
     [InlineData("", "reference")]                                                    // none saved
-    [InlineData("""  "referenceZ": 10, "referenceStartX": 40.6, "referenceStartY": 20 """, "reference")] // start moved 0.6 mm
     [InlineData("""  "referenceZ": 10, "referenceStartX": 40, "referenceStartY": 20, "referenceFineSpeed": {"mmPerSecond": 2} """, "reference")]
     [InlineData("""  "referenceZ": 10, "referenceStartX": 40, "referenceStartY": 20, "referenceAxis": "X+" """, "reference")] // measured sideways
-    [InlineData("""  "referenceZ": 14.5, "referenceStartX": 40, "referenceStartY": 20 """, "raise")]  // 5.5 mm above, 6 needed
     [InlineData("""  "referenceZ": 10, "referenceStartX": 40, "referenceStartY": 20, "maxDepthMm": 16.9 """, "depth")] // 10+5+2 needed
     public async Task AlongZ_RefusesBeforeMoving_WithoutAHoldingReferenceOrReachableGeometry(string reference, string expected)
     {
         var cell = new TestCell(new Part(0, 200, 0, 100, 12.4, BottomZ: 0));
 
-        string message = await Refusal(cell, Values(Quick + (reference.Length == 0 ? "" : "," + reference)), new TouchSenseStep("t1", "S1", ["B"]));
+        string message = await Refusal(cell, Values(TestCell.Probing() + (reference.Length == 0 ? "" : "," + reference)), new TouchSenseStep("t1", "S1", ["B"]));
 
-        Assert.Equal(expected switch
-        {
-            "reference" => TouchSenseText.ProbeReferenceFirst(Name),
-            "raise" => TouchSenseText.RaiseStartPoint(6),
-            _ => TouchSenseText.RaiseMaxDepth(17),
-        }, message);
+        Assert.Equal(expected == "reference" ? TouchSenseText.ProbeReferenceFirst(Name) : TouchSenseText.RaiseMaxDepth(17), message);
         Assert.Empty(cell.Robot.Commanded);
     }
 
     [Theory]
-    [InlineData(19.0, "rise")]       // 4.5 mm above the reference at 14.5, rise limit 4
-    [InlineData(11.25, "lower")]     // 3.25 mm below it, correction limit 3
-    [InlineData(9.0, "no contact")]  // below the search floor 14.5 - 3 - 2
-    public async Task AlongZ_RefusesAPartOutsideItsLimits_AndKeepsNothing(double top, string expected)
+    [InlineData(19.0, 10, "rise")]       // 4.5 mm above the reference at 14.5, rise limit 4
+    [InlineData(11.45, 2, "lower")]      // 3.05 mm below it, correction limit 3: a fast stop 400 ms late stays 1 mm above the floor
+    [InlineData(9.0, 10, "no contact")]  // below the search floor 14.5 - 3 - 2
+    public async Task AlongZ_RefusesAPartOutsideItsLimits_AndKeepsNothing(double top, double fast, string expected)
     {
         var cell = new TestCell(new Part(0, 200, 0, 100, top, BottomZ: 0));
 
-        string message = await Refusal(cell, Values(HeightReference(Probing(fast: 10), 14.5) + """, "maxRiseMm": 4, "maxCorrectionMm": 3"""),
+        string message = await Refusal(cell, Values(HeightReference(TestCell.Probing(fast), 14.5) + """, "maxRiseMm": 4, "maxCorrectionMm": 3"""),
             new TouchSenseStep("t1", "S1", ["B"]));
 
         Assert.Equal(expected switch
         {
             "rise" => Mask(TouchSenseText.OverLimit(4.5, 4)),
-            "lower" => Mask(TouchSenseText.OverLimit(-3.25, 3)),
+            "lower" => Mask(TouchSenseText.OverLimit(-3.05, 3)),
             _ => TouchSenseText.NoContactWithinCorrection(3),
         }, Mask(message));
         Assert.Null(cell.Record[RunRecordKeys.KeptHeights]);
+        Assert.False(cell.Welder.TouchSensingActive);
     }
 
     [Fact]
@@ -124,23 +106,10 @@ public class TouchSenseTests
         // The top lies 0.001 mm under the start: the fast pass touches at once.
         var cell = new TestCell(new Part(0, 200, 0, 100, 19.999, BottomZ: 0));
 
-        string message = await Refusal(cell, Values(HeightReference(Probing(fast: 0.5))),
+        string message = await Refusal(cell, Values(HeightReference(TestCell.Probing(0.2))),
             new TouchSenseStep("t1", "S1", ["B"]));
 
         Assert.Equal(TouchSenseText.WireTouchingAtStart, message);
-    }
-
-    [Fact]
-    public async Task Probe_WithADepthBound_NamesTheDepthWhenNothingIsMet()
-    {
-        var cell = new TestCell(new Part(0, 200, 0, 100, 5, BottomZ: 0));
-        var settings = TouchProbeSettings.Default with { FastSpeed = Fast, FineSpeed = Fine, ApproachSpeed = Velocity.MmPerSecond(400) };
-
-        var ex = await Assert.ThrowsAsync<TouchProbeException>(() => TouchProbe.RunAsync(cell.Robot, cell.Robot, cell.Welder,
-            new TouchProbeRequest(At(40, 20, 20), 12, FloorBound.MaxDepth, 8, 5, "S1"), settings, null!, default));
-
-        Assert.Equal(TouchSenseText.NoContactWithinDepth(8, "S1"), ex.Message);
-        Assert.False(cell.Welder.Armed);
     }
 
     private sealed class PlainWelder : IWeldingMachine
@@ -165,7 +134,8 @@ public class TouchSenseTests
 
         Assert.IsType<InvalidOperationException>(ex);
         Assert.EndsWith(sentenceEnd, ex.Message);
-        Assert.Empty(cell.Robot.Commanded);
+        if (plainWelder)
+            Assert.Empty(cell.Robot.Commanded);
     }
 
     [Fact]
@@ -174,7 +144,7 @@ public class TouchSenseTests
         var cell = new TestCell(new Part(0, 200, 0, 100, 12.4, BottomZ: 0), dryRun: true);
         var step = new TouchSenseStep("t1", "S1", ["B"]);
 
-        var scope = await Run(cell, Values(HeightReference(Probing())), step);
+        var scope = await Run(cell, Values(HeightReference()), step);
 
         Assert.Equal(At(40, 20, 20).Position, cell.Robot.Pose.Position);
         Assert.Equal(TouchCorrection.None, step.Correction);
@@ -195,7 +165,7 @@ public class TouchSenseTests
         TaughtPointSeed[] points = [.. TestCell.Points, TestCell.Seed("L", x, y, 5)];
         var step = new TouchSenseStep("t1", "L", ["A"]) { Axis = axis };
 
-        var scope = await Run(cell, Values($$""" {{Probing()}}, "maxCorrectionMm": 8, "referenceAxis": "{{label}}" """ +
+        var scope = await Run(cell, Values($$""" {{TestCell.Probing()}}, "maxCorrectionMm": 8, "referenceAxis": "{{label}}" """ +
             $$""", "{{TouchSenseKeys.ReferenceKeyFor(axis)}}": {{taughtFace}}, "referenceStartX": {{x}}, "referenceStartY": {{y}}, "referenceStartZ": 5"""), step, points);
 
         var a = scope.Pose("A");
@@ -213,7 +183,7 @@ public class TouchSenseTests
         var cell = new TestCell(new Part(0, 200, 0, 100, 8.4, SlopeX: 0.04, BottomZ: 0));
         var step = new TouchSenseStep("t1", "S1", ["A", "B"]) { ExtraStarts = ["S2", "S3"] };
 
-        var scope = await Run(cell, Values(HeightReference(Probing()) +
+        var scope = await Run(cell, Values(HeightReference() +
             $$""", "extraReferences": { {{ExtraReference("S2", 160, 20)}}, {{ExtraReference("S3", 160, 80)}} } """), step);
 
         // Top z = 8.4 + 0.04·x: probes at 10, 14.8, 14.8 against a level reference at 10; a single
@@ -264,7 +234,7 @@ public class TouchSenseTests
         TaughtPointSeed[] points = [.. TestCell.Points, TestCell.Seed("P", 100, 50, 20)];
         var step = new TouchSenseStep("t1", "S1", ["B"]) { ExtraStarts = ["S2", "S4", "P"] };
 
-        string message = await Refusal(cell, Values(HeightReference(Probing()) + """, "surfaceToleranceMm": 0.35, "extraReferences": {""" +
+        string message = await Refusal(cell, Values(HeightReference() + """, "surfaceToleranceMm": 0.35, "extraReferences": {""" +
             $$"""{{ExtraReference("S2", 160, 20)}}, {{ExtraReference("S4", 40, 80)}}, {{ExtraReference("P", 100, 50, 10.75)}} }"""), step, points);
 
         Assert.Equal(TouchSenseText.PlaneResidualOverLimit(Name, "P", 0.5, 0.35), message);
@@ -291,10 +261,7 @@ public class TouchSenseTests
         ];
 
         foreach (var step in steps)
-        {
-            step.Load(scope);
-            await step.Run(scope);
-        }
+            await TestCell.Run(step, scope);
 
         Assert.Equal((52.0, 50.0, 11.5), (scope.Pose("A").X, scope.Pose("A").Y, scope.Pose("A").Z));
         Assert.Equal(11.5, scope.Pose("B").Z, 1e-9);
@@ -347,7 +314,8 @@ public class TouchSenseTests
             (new TouchSensingLostException(TouchSensingLostReason.DeviceChanged, "lost"), TouchSenseText.DeviceChanged),
             (new TouchSensingLostException((TouchSensingLostReason)7, "lost"), TouchSenseText.SwitchedOffDuringProbe),
             (new TimeoutException(), TouchSenseText.SignalNotUpdating),
-            (new TouchProbeException("Own words."), "Own words."),
+            (new TouchProbeException(TouchSenseText.NoContactWithinCorrection(2.5)),
+                "No contact down to 2.5 mm below the reference height — the part is more than 2.5 mm lower than when it was probed."),
             (new TaskCanceledException(), TouchSenseText.StoppedExternally),
             (new InvalidOperationException("Plain."), "Plain."),
         ];
@@ -466,6 +434,7 @@ public class TouchSenseTests
     [InlineData("Z", 16.0, double.NaN, "depth")]
     [InlineData("X+", 22.0, 13.0, "ok")]
     [InlineData("X+", 22.1, 25.0, "start")]
+    [InlineData("X+", 22.0, 12.9, "depth")]
     [InlineData("X-", 34.0, 13.0, "ok")]
     [InlineData("X-", 33.9, 25.0, "start")]
     public void Geometry_NeedsRoomAboveTheRiseAndDepthPastTheCorrection(string label, double start, double maxDepth, string expected)

@@ -3,7 +3,6 @@
 using System.Diagnostics;
 using EvraNix.Drawing;
 using EvraNix.Drawing.Units;
-using RocketWelder.SDK.Abstractions;
 using RocketWelder.SDK.Devices.Motion;
 
 namespace EvraNix.Automation.StandIn;
@@ -224,17 +223,15 @@ public sealed class StandInLinearAxis : ILinearAxis
 }
 
 /// <summary>A positioner owning the given axes.</summary>
-public sealed class StandInPositioner(string id, params IMotionAxis[] axes) : IPositioner, IDevice
+public sealed class StandInPositioner(params IMotionAxis[] axes) : IPositioner
 {
-    public string Id { get; } = id;
     public MotionDeviceKind Kind => MotionDeviceKind.Positioner;
     public IReadOnlyList<IMotionAxis> Axes { get; } = axes.ToArray();
 }
 
 /// <summary>A linear track owning the given axes.</summary>
-public sealed class StandInTrack(string id, params IMotionAxis[] axes) : ILinearTrack, IDevice
+public sealed class StandInTrack(params IMotionAxis[] axes) : ILinearTrack
 {
-    public string Id { get; } = id;
     public MotionDeviceKind Kind => MotionDeviceKind.LinearTrack;
     public IReadOnlyList<IMotionAxis> Axes { get; } = axes.ToArray();
 }

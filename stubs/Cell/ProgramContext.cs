@@ -1,5 +1,5 @@
 // Stand-in for the program context the cell's runtime gives a run: its run id, logger, dry-run
-// flag and the devices bound to the cell, whose binding can change while the run holds them.
+// flag and the devices bound to the cell.
 using Microsoft.Extensions.Logging;
 using RocketWelder.SDK.Abstractions;
 using RocketWelder.SDK.Runtime;
@@ -9,15 +9,14 @@ namespace EvraNix.Automation.StandIn;
 /// <summary>A program context over a list of bound devices.</summary>
 public sealed class StandInProgramContext : IProgramContext
 {
-    private readonly object _gate = new();
-    private readonly List<object> _devices;
+    private readonly object[] _devices;
 
     public StandInProgramContext(RunId runId, ILogger logger, bool isDryRun, params object[] devices)
     {
         RunId = runId;
         Logger = logger;
         IsDryRun = isDryRun;
-        _devices = [.. devices];
+        _devices = devices;
     }
 
     public RunId RunId { get; }
@@ -27,29 +26,14 @@ public sealed class StandInProgramContext : IProgramContext
     /// <summary>The first bound device that is a <typeparamref name="T"/>, or null.</summary>
     public T? GetDevice<T>() where T : class
     {
-        lock (_gate)
+        foreach (object device in _devices)
         {
-            foreach (object device in _devices)
-            {
-                if (device is T match)
-                    return match;
-            }
-            return null;
+            if (device is T match)
+                return match;
         }
+        return null;
     }
 
     public T GetRequiredDevice<T>() where T : class =>
         GetDevice<T>() ?? throw new InvalidOperationException($"No device of type {typeof(T).FullName} is bound.");
-
-    /// <summary>Binds <paramref name="replacement"/> in place of <paramref name="bound"/>.</summary>
-    public void Swap(object bound, object replacement)
-    {
-        lock (_gate)
-        {
-            int index = _devices.FindIndex(device => ReferenceEquals(device, bound));
-            if (index < 0)
-                throw new ArgumentException("The device is not bound.", nameof(bound));
-            _devices[index] = replacement;
-        }
-    }
 }

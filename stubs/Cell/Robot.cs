@@ -29,7 +29,6 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     private double _speed;
     private long _since;
     private long _stopGeneration;
-    private bool _weaving;
 
     /// <summary>
     /// An arm standing at <paramref name="home"/>; a percentage speed is of <paramref name="topSpeedMmPerSecond"/>,
@@ -68,12 +67,6 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     {
         _pose = pose;
         _target = null;
-    }
-
-    /// <summary>Whether a weave has begun and not ended.</summary>
-    public bool Weaving
-    {
-        get { lock (_gate) return _weaving; }
     }
 
     /// <summary>What the robot was commanded, oldest first.</summary>
@@ -180,7 +173,6 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
                 return BadWeave;
             }
             _commanded.Add(line);
-            _weaving = true;
             return 0;
         }
     }
@@ -188,10 +180,7 @@ public sealed class StandInRobot : IRobot, INonBlockingPoseRobot, IStoppableRobo
     public void EndWeave(WeaveInstruction instruction)
     {
         lock (_gate)
-        {
             _commanded.Add($"EndWeave {instruction}");
-            _weaving = false;
-        }
     }
 
     /// <summary>Records <paramref name="line"/> and puts the arm at <paramref name="end"/> (or leaves it, when null).</summary>

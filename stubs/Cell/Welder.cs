@@ -14,9 +14,7 @@ public sealed class StandInWelder : ITouchSensingWelder, IDevice
     private readonly object _gate = new();
     private readonly INonBlockingPoseRobot _robot;
     private readonly Part _part;
-    private bool _connected = true;
     private bool _armed;
-    private long _lastSample = Stopwatch.GetTimestamp();
 
     public StandInWelder(string id, INonBlockingPoseRobot robot, Part part)
     {
@@ -30,42 +28,14 @@ public sealed class StandInWelder : ITouchSensingWelder, IDevice
     /// <summary>The arc switch.</summary>
     public bool WeldingStart { get; set; }
 
-    /// <summary>Whether the welder's signal is live; once false, <see cref="LastSampleTimestamp"/> goes stale.</summary>
-    public bool Connected
-    {
-        get { lock (_gate) return _connected; }
-        set
-        {
-            lock (_gate)
-            {
-                if (_connected && !value)
-                    _lastSample = Stopwatch.GetTimestamp();
-                _connected = value;
-            }
-        }
-    }
-
-    /// <summary>Now while connected; once disconnected, the last sample taken while connected.</summary>
-    public long LastSampleTimestamp
-    {
-        get
-        {
-            lock (_gate)
-            {
-                if (_connected)
-                    _lastSample = Stopwatch.GetTimestamp();
-                return _lastSample;
-            }
-        }
-    }
+    /// <summary>The signal is live: its last sample is now.</summary>
+    public long LastSampleTimestamp => Stopwatch.GetTimestamp();
 
     /// <summary>Whether touch sensing is armed.</summary>
-    public bool Armed
+    public bool TouchSensingActive
     {
         get { lock (_gate) return _armed; }
     }
-
-    public bool TouchSensingActive => Armed;
 
     /// <summary>Whether the wire touches the part now.</summary>
     public Task<bool> ReadTouchAsync(TimeSpan timeout, CancellationToken ct)

@@ -48,7 +48,6 @@ public readonly record struct Point3<T>(T X, T Y, T Z) where T : IFloatingPointI
 
     public static Vector3<T> operator -(Point3<T> a, Point3<T> b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3<T> operator +(Point3<T> p, Vector3<T> v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-    public static Point3<T> operator -(Point3<T> p, Vector3<T> v) => new(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
 
     public static explicit operator Vector3<T>(Point3<T> p) => new(p.X, p.Y, p.Z);
 

@@ -50,15 +50,8 @@ public sealed class WeaveProfile(
     bool includeDwell, int leftDwellMs, int rightDwellMs, bool stationaryWait, double azimuthDeg, double rollDeg)
 {
     public WeaveSwingType SwingType { get; } = swingType;
-    public WeaveInstruction Instruction { get; } = instruction;
     public double FrequencyHz { get; } = frequencyHz;
     public double AmplitudeMm { get; } = amplitudeMm;
-    public bool IncludeDwell { get; } = includeDwell;
-    public int LeftDwellMs { get; } = leftDwellMs;
-    public int RightDwellMs { get; } = rightDwellMs;
-    public bool StationaryWait { get; } = stationaryWait;
-    public double AzimuthDeg { get; } = azimuthDeg;
-    public double RollDeg { get; } = rollDeg;
 }
 
 /// <summary>A robot that moves its tool centre point. A move returns 0, or the controller's code.</summary>
