@@ -406,7 +406,11 @@ public static partial class AdaptRuntime
             var verdict = await r.ReviewAdaptationAsync(blockId, foundNames, foundTaught, foundMeasured,
                 missingNames, missingReasons, missingTaught, state, r.RunToken);
             if (verdict.Rejected)
+            {
+                // Closed before throwing, as the stop below does, so the report does not remain open.
+                r.ReportAdaptClosed(blockId);
                 throw new InvalidOperationException("Adaptation was not accepted — " + verdict.Reason);
+            }
             var own = verdict.Fit;
             // The operator's fit must have exactly three components, slide X, slide Y and turn;
             // any other length leaves the solved fit in place.

@@ -223,8 +223,9 @@ public sealed class AxisMoveStep : BlockStep
                 var pose = At(points, k, r, row.Target);
                 double rowEnd = AtAxisLevelSet(row.Until);
                 // Example: rowEnd 90, track 30, speed 20 per second gives 3 s; the clamp keeps the
-                // row end from going past the target travel.
-                double seconds = dir == 0 || readFailed || move.IsCompleted
+                // row end from going past the target travel. A percentage speed gives no units per
+                // second, so the row runs at its SpeedPercent.
+                double seconds = dir == 0 || readFailed || move.IsCompleted || _speedIsPercent
                     ? 0.0
                     : (Math.Clamp(rowEnd * dir, 0.0, targetTrack * dir) - track * dir) / Math.Abs(_speed);
 
@@ -280,11 +281,12 @@ public sealed class AxisMoveStep : BlockStep
 
         // While the arm was moving between polls, the axis may have covered more than half a turn;
         // the step is then taken as the one nearest to what the axis could reach in the direction
-        // of the move since the last reading.
+        // of the move since the last reading. A percentage speed gives no rate to reach by, so the
+        // step stays the shortest arc.
         void ObserveAxisReading(double value)
         {
             double step = LevelSetStep(last, value);
-            if (continuous && bridging && dir != 0)
+            if (continuous && bridging && dir != 0 && !_speedIsPercent)
             {
                 // The farthest the axis could have turned since the last reading at the commanded
                 // speed, capped by the travel still left.

@@ -33,6 +33,7 @@ public abstract class BlockStep(string id)
             scope.RunToken.ThrowIfCancellationRequested();
             scope.Progress.Started(Id);
             try { await WhenSwitchedOff(scope, points); }
+            catch (OperationCanceledException) { scope.Progress.Interrupted(Id); throw; }
             catch (Exception ex) { scope.Progress.Faulted(Id, ex); throw; }
             // A switched-off block reports completion with no queued work.
             scope.Progress.CompleteWhen(Id, null);
@@ -51,11 +52,13 @@ public abstract class BlockStep(string id)
         }
         catch (Exception ex)
         {
-            // Reported and logged as a block that started and faulted.
+            // Reported and logged as a block that started and faulted, or was interrupted when a
+            // stop ended the axis move.
+            bool stopped = ex is OperationCanceledException;
             scope.Progress.Started(Id);
             // Started is reported first, so the progress never sees a fault for a block that did
             // not start.
-            scope.Progress.Faulted(Id, ex);
+            if (stopped) scope.Progress.Interrupted(Id); else scope.Progress.Faulted(Id, ex);
             var failedLabel = GetType().Name;
             var failedAt = scope.Clock.GetTimestamp();
             // Counted as a started block even though its body never ran.
@@ -63,7 +66,7 @@ public abstract class BlockStep(string id)
             scope.Diagnostics.LogInformation("run {RunId} block {BlockId} [{BlockType}] started",
                 scope.Context.RunId, Id, failedLabel);
             scope.Diagnostics.LogInformation("run {RunId} block {BlockId} [{BlockType}] {Outcome} in {ElapsedMs:0} ms",
-                scope.Context.RunId, Id, failedLabel, "faulted", scope.Clock.GetElapsedTime(failedAt).TotalMilliseconds);
+                scope.Context.RunId, Id, failedLabel, stopped ? "interrupted" : "faulted", scope.Clock.GetElapsedTime(failedAt).TotalMilliseconds);
             throw;
         }
 
@@ -110,6 +113,13 @@ public abstract class BlockStep(string id)
                 // Only completed blocks are counted; interrupted and faulted ones are not.
                 scope.NoteBlockCompleted();
             }
+        }
+        catch (OperationCanceledException)
+        {
+            // A step that throws on a stop is interrupted too, not faulted.
+            scope.Progress.Interrupted(Id);
+            outcome = "interrupted";
+            throw;
         }
         catch (Exception ex)
         {

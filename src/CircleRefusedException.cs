@@ -26,5 +26,5 @@ public sealed class CircleRefusedException : System.InvalidOperationException
     public bool MayStillBeMoving { get; }
 
     /// <summary>True when the commanded start and end coincide.</summary>
-    public bool ExtentIsKnown => FromDeg.Equals(ToDeg);
+    public bool ExtentIsKnown => FromDeg == ToDeg;
 }

@@ -480,6 +480,10 @@ public sealed class TouchSenseStep : BlockStep
         // reusing an old correction.
         if (r.TryReplayCorrection(Id, out TouchCorrection remembered))
         {
+            // A remembered single height is no plane, so a plane step refuses to reuse it, as a
+            // switched-off one does.
+            if (remembered.Plane is null)
+                throw new InvalidOperationException(TouchSenseText.KeptHeightIsNoPlane(_name));
             Apply(r, remembered, replayed: true);
             return null;
         }

@@ -159,6 +159,9 @@ namespace EvraNix.Automation.ProgramModel
         public static string NoMeasuredHeightToRedo(string blockName) =>
             blockName + " has no measured height in the run being redone. Tick it to probe again.";
 
+        public static string KeptHeightIsNoPlane(string blockName) =>
+            blockName + " has no measured plane to reuse — its kept height was measured at one point. Probe it again to measure the plane.";
+
         public static string DeviceInUse(string deviceName) =>
             "Device " + deviceName + " is in use by Touch sense — stop the probe or wait for it to finish.";
 

@@ -103,6 +103,20 @@ public class RunTests
         await drained;
         Assert.Equal(("q", StepState.Faulted), states[^1]);
 
+        // A block whose device wait throws on the run's stop is interrupted, not faulted.
+        using var halt = new CancellationTokenSource();
+        var moving = new List<(string, StepState)>();
+        var slow = new TestCell();
+        var axisRun = slow.Scope(token: halt.Token, progress: new DelegateRunProgress((id, s) =>
+        {
+            moving.Add((id, (StepState)s));
+            if (s == (int)StepState.Running) halt.CancelAfter(100);
+        }));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => TestCell.Run(
+            new AxisMoveStep("y", "track", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveAbsolute, 1000, 10, false), axisRun, slow.Slide));
+        Assert.Equal([("y", StepState.Running), ("y", StepState.Interrupted)], moving);
+        Assert.True(slow.Log.Has("block y [AxisMoveStep] interrupted"));
+
         // A sink that is gone never fails the run.
         var gone = new TestCell();
         await Move(gone.Scope(progress: new DelegateRunProgress((_, _) => throw new ObjectDisposedException("sink"))), "m1", "B");

@@ -274,6 +274,7 @@ public class TouchSenseTests
     [InlineData("Z", false, "", "nothing")]
     [InlineData("Z", true, "", "nothing")]
     [InlineData("Z", true, "height", "no plane")]
+    [InlineData("Z", true, "height", "no plane, running")] // switched on, the plane step refuses it too
     [InlineData("Z", false, "shift", "X+")]
     [InlineData("X+", false, "height", "Z")]
     [InlineData("X+", false, "", "nothing")]
@@ -288,12 +289,13 @@ public class TouchSenseTests
         };
         var step = new TouchSenseStep("t1", "S1", ["B"]) { Axis = axis, ExtraStarts = plane ? ["S2", "S3"] : [] };
 
-        string message = await Refusal(new TestCell(), Values(""" "switchedOff": true """, replay), step);
+        string message = await Refusal(new TestCell(), Values(expected.EndsWith("running") ? "" : """ "switchedOff": true """, replay), step);
 
         Assert.Equal(expected switch
         {
             "nothing" => TouchSenseText.NothingToReuse(Name),
             "no plane" => TouchSenseText.NoPlaneToReuse(Name),
+            "no plane, running" => TouchSenseText.KeptHeightIsNoPlane(Name),
             _ => TouchSenseText.KeptOnAnotherAxis(Name, expected, axis),
         }, message);
     }
