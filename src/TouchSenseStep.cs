@@ -73,6 +73,11 @@ public sealed class TouchSenseStep : BlockStep
     public override void Load(RunScope r)
     {
         ArgumentNullException.ThrowIfNull(r);
+        // Every load starts with no lateral or extra reference, so one cleared since the last load
+        // is not probed against.
+        _axisReference = null;
+        _referenceProbedAt = null;
+        _extraReferences = new Dictionary<string, TouchExtraReference>(StringComparer.Ordinal);
         _settings = new TouchProbeSettings(
             r.ReadNumber(Id, "maxDepthMm", TouchProbeSettings.Default.MaxDepthMm),
             r.ReadVelocity(Id, "fastSpeed", TouchProbeSettings.Default.FastSpeed),

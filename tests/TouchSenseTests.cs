@@ -173,6 +173,8 @@ public class TouchSenseTests
         Assert.Equal(TouchProbeAxes.Along(axis, At(50, 50, 10)) + step.Lateral.D, TouchProbeAxes.Along(axis, a), 1e-9);
         Assert.Equal((50.0, 10.0), (TouchProbeAxes.Coordinate(axis) == 0 ? a.Y : a.X, a.Z));
         Assert.Equal(label, (string?)cell.Record[RunRecordKeys.KeptAxes]!["t1"]!["axis"]);
+        // Reloaded after its reference was cleared, the step refuses rather than probe against the old one.
+        Assert.Equal(TouchSenseText.ProbeReferenceFirst(Name), await Refusal(cell, Values(TestCell.Probing()), step, points));
     }
 
     // ------------------------------------------------------------------ job 11: plane
