@@ -32,8 +32,8 @@ public static partial class AdaptRuntime
         Pose3<double>[]? heldPose = null,
         string[]? perPointName = null)
     {
-        if (r is null) throw new ArgumentNullException(nameof(r));        // guard (b)
-        names ??= Array.Empty<string>();                                  // guard (c)
+        if (r is null) throw new ArgumentNullException(nameof(r));
+        names ??= Array.Empty<string>();
         occName ??= Array.Empty<string>();
         spanPoint ??= Array.Empty<string>();
         var perPoint = new HashSet<string>(perPointName ?? Array.Empty<string>(), StringComparer.Ordinal);

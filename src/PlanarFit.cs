@@ -4,7 +4,7 @@ namespace EvraNix.Automation.ProgramModel;
 
 /// <summary>
 /// Planar (2-D, rotation + translation) fit that maps taught positions onto
-/// where the part actually is now (spec 035).
+/// where the part actually is now.
 ///
 /// Deliberately NOT a general rigid-body solve: the part lies on a near-planar
 /// hand-placed fixture, so rotation is kept in the XY plane and Z passes through
@@ -123,8 +123,6 @@ public readonly record struct PlanarFit
         return new PlanarFit(c, s, bx - (c * ax - s * ay), by - (s * ax + c * ay));
     }
 
-    // -------------------------------------------------------------- SpanAt (pure)
-
     /// <summary>
     /// One anchor of an adaptive span: its taught position, its measured offset
     /// and the index of the target it belongs to.
@@ -158,7 +156,7 @@ public readonly record struct PlanarFit
         SpanAt(null, taught, isAnchor, anchorOffsets);
 
     /// <summary>
-    /// Translation + rotation ONLY, inside ONE adaptive span (spec 027),
+    /// Translation + rotation ONLY, inside ONE adaptive span,
     /// <paramref name="fit"/> optional as in the targets overload.
     /// </summary>
     /// <param name="fit">The planar transform to apply, or <c>null</c> to derive
@@ -205,7 +203,7 @@ public readonly record struct PlanarFit
         ArgumentNullException.ThrowIfNull(targets);
         ArgumentNullException.ThrowIfNull(anchors);
 
-        // Full-length target space throughout (spec 034) — NO row indirection.
+        // Full-length target space throughout — NO row indirection.
         var anchorAt = new List<int>();
         var tx = new List<Point3<double>>();
         var fx = new List<Point3<double>>();

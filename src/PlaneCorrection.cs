@@ -7,8 +7,7 @@ namespace EvraNix.Automation.ProgramModel;
 /// <summary>
 /// The fitted local tangent plane of the scanned workpiece: a point on it
 /// (<paramref name="OriginX"/>, <paramref name="OriginY"/>, <paramref name="Z0"/>)
-/// and its two lateral slopes - the Z increase per millimetre in X and in Y
-/// (design doc 12.10.1, 12.10.2).
+/// and its two lateral slopes - the Z increase per millimetre in X and in Y.
 /// </summary>
 public readonly record struct SurfacePlane(double OriginX, double OriginY, double Z0, double SlopeX, double SlopeY)
 {
@@ -33,10 +32,10 @@ public readonly record struct SurfacePlane(double OriginX, double OriginY, doubl
     public double TiltDegrees => Math.Atan(Math.Sqrt(SlopeX * SlopeX + SlopeY * SlopeY)) * 180.0 / Math.PI;
 }
 
-/// <summary>Warning thresholds of the plane fit; design doc 12.11.</summary>
+/// <summary>Warning thresholds of the plane fit.</summary>
 public sealed record PlaneFitOptions
 {
-    /// <summary>Nominal per-probe Z noise in millimetres; drives the 12.11.3
+    /// <summary>Nominal per-probe Z noise in millimetres; drives the
     /// leverage (extrapolation) warning.</summary>
     public double ProbeSigmaMm { get; init; } = 0.05;
 
@@ -59,7 +58,7 @@ public sealed record PlaneFitOptions
 }
 
 /// <summary>
-/// The tilted-plane correction of a touch sense (12.10.1, 12.10.2): the least-squares plane
+/// The tilted-plane correction of a touch sense: the least-squares plane
 /// through the probes' reference heights and the one through their measured heights, both about
 /// the probes' XY centroid. A point is corrected by the difference of the two planes under it,
 /// and its orientation tilted with the surface.
@@ -174,7 +173,7 @@ public sealed class PlaneCorrection
             return new SurfacePlane(cx, cy, mean, (syy * sxz - sxy * syz) / det, (sxx * syz - sxy * sxz) / det);
         }
 
-        // A probe's noise moves the slope most across the narrowest spread (12.11.3).
+        // A probe's noise moves the slope most across the narrowest spread.
         double tiltSigma = Math.Atan(options.ProbeSigmaMm / Math.Sqrt(lmin)) * 180.0 / Math.PI;
         plane = new PlaneCorrection(samples.ToArray(), Fit(s => s.RefZ), Fit(s => s.MeasZ), tiltSigma, options);
         refusal = null;

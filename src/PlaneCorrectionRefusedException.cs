@@ -3,8 +3,8 @@ using System;
 namespace EvraNix.Automation.ProgramModel;
 
 /// <summary>
-/// The one exceptional case of 12.10.2: correcting a point whose pose would
-/// make 12.10.1's formula wrong. A distinct type so the operator sees its own
+/// The one exceptional case of the plane correction: correcting a point whose pose would
+/// make its formula wrong. A distinct type so the operator sees its own
 /// message; <see cref="Kind"/> lets a caller branch without parsing text.
 /// </summary>
 public sealed class PlaneCorrectionRefusedException(PlaneRefusal kind, string message) : InvalidOperationException(message)

@@ -5,7 +5,7 @@ namespace EvraNix.Automation.ProgramModel;
 public readonly partial record struct PointFit
 {
     /// <summary>
-    /// <see cref="Apply"/> for a plane-fit value (12.10.2): the point is taken into the frame, moved
+    /// <see cref="Apply"/> for a plane-fit value: the point is taken into the frame, moved
     /// there by the lateral fit and the height, and carried back; its orientation turns by
     /// <see cref="RotationDegrees"/> about the plane's normal. Under a level frame this is the
     /// frameless Apply.

@@ -5,8 +5,7 @@ using EvraNix.Drawing;
 namespace EvraNix.Automation.ProgramModel;
 
 /// <summary>
-/// The correction a taught point carries - Design doc 9.5 (representation),
-/// 12.4 (missingness). It has up to three parts. The first is a
+/// The correction a taught point carries. It has up to three parts. The first is a
 /// <see cref="PlanarFit"/> doing X, Y and rotation about Z on
 /// <c>taughtPose.Position</c>. The second, optional, is a height - the
 /// <c>dZ</c> of one scan anchor, or the value interpolated between two
@@ -37,7 +36,7 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
     // packed[13..19] appended to the legacy 13: the plane-fit frame at the
     // taught position, origin (13..15) then ROBOT-API rx, ry, rz (16..18).
     // Frame-based packing is purely additive - a 13-float pack unpacks to a
-    // fit without a frame, whose Apply is the pre-frame Apply (design doc 13.12).
+    // fit without a frame, whose Apply is the pre-frame Apply.
     private const int PackedLengthInPlane = 19;
 
     /// <summary>The empty fit: what every point is until a correction is applied.</summary>
@@ -54,7 +53,7 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
 
     // Plane-fit part: the taught pose's ROBOT-API rotation is part of the fit,
     // and the map is expressed in this frame. Absent, every value of Apply is
-    // exactly the pre-frame one (design doc 13.12).
+    // exactly the pre-frame one.
     private readonly bool _inPlane;
     private readonly Pose3<double> _frame;
     private readonly PlaneCorrection.M3 _frameRotation;
@@ -98,13 +97,13 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
     /// <summary>True when this fit carries a non-zero per-point height.</summary>
     public bool HasHeight => _heightAnchors > 0 && (_heightStartDz != 0.0 || _heightEndDz != 0.0);
 
-    /// <summary>The plane-fit frame (12.10.2) - <c>null</c> for a fit that has none.</summary>
+    /// <summary>The plane-fit frame - <c>null</c> for a fit that has none.</summary>
     public Pose3<double>? PlaneFrame => _inPlane ? _frame : null;
 
     /// <summary>
     /// This fit without its height - what the fitter first composes a point
     /// with, before the two-pass fit has given the trajectory its span. A
-    /// plane-fit frame survives (12.10.2) - only the height is deferred.
+    /// plane-fit frame survives - only the height is deferred.
     /// </summary>
     public PointFit WithoutHeight() => new(_lateral, 0, default, 0.0, default, 0.0, PlaneFrame);
 
@@ -120,7 +119,7 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
 
     /// <summary>As <see cref="From(PlanarFit, IReadOnlyList{PlanarFit.SpanAnchor})"/>, with, for a plane
     /// fit, the frame the fit is expressed in - the local one at the taught
-    /// position (design doc 13.11).</summary>
+    /// position.</summary>
     public static PointFit From(
         PlanarFit lateral, IReadOnlyList<PlanarFit.SpanAnchor> anchors, Pose3<double>? planeFrame)
     {
@@ -159,7 +158,7 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
         var taught = pose.Position;
         var lat = _lateral.Apply(taught);
         // Rx and Ry keep the taught tilt; Rz turns by the fit's rotation, and
-        // Z takes the interpolated height offset (12.10.1).
+        // Z takes the interpolated height offset.
         return new Pose3<double>(
             new Point3<double>(lat.X, lat.Y, taught.Z + HeightAt(taught)),
             new Pose3<double>(0.0, 0.0, 0.0, pose.Rx, pose.Ry, pose.Rz + RotationDegrees).Rotation);
@@ -167,7 +166,7 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
 
     /// <summary>
     /// <c>Apply(p) - p</c> at a raw taught position: the correction's effect. A
-    /// plane-fit value gives it a Z (design doc 13.14).
+    /// plane-fit value gives it a Z.
     /// </summary>
     public Vector3<double> OffsetAt(Point3<double> taught)
     {

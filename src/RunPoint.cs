@@ -1,4 +1,4 @@
-#pragma warning disable CS0618 // RunPoint is the obsolete-handle deliverable; its internals still name it.
+#pragma warning disable CS0618 // RunPoint is the obsolete handle; its internals still name it.
 
 using EvraNix.Drawing;
 using RocketWelder.SDK.Abstractions;

@@ -48,7 +48,7 @@ public class TouchSenseTests
     private static string ExtraReference(string point, double x, double y, double z = 10, string probedAt = "") =>
         $$""" "{{point}}": { "z": {{z}}, "startX": {{x}}, "startY": {{y}} {{(probedAt.Length == 0 ? "" : $", \"probedAt\": \"{probedAt}\"")}} } """;
 
-    // ------------------------------------------------------------------ job 9: along Z
+    // ------------------------------------------------------------------ along Z
 
     [Fact]
     public async Task AlongZ_MeasuresTheRaisedTopAndCorrectsTheSpan()
@@ -153,7 +153,7 @@ public class TouchSenseTests
         Assert.Null(cell.Record[RunRecordKeys.KeptHeights]);
     }
 
-    // ------------------------------------------------------------------ job 10: sideways
+    // ------------------------------------------------------------------ sideways
 
     [Theory]
     [InlineData("X+", 20, 50, 32, -2)]  // the face at X 30 was taught at 32: 2 mm toward the start
@@ -177,7 +177,7 @@ public class TouchSenseTests
         Assert.Equal(TouchSenseText.ProbeReferenceFirst(Name), await Refusal(cell, Values(TestCell.Probing()), step, points));
     }
 
-    // ------------------------------------------------------------------ job 11: plane
+    // ------------------------------------------------------------------ plane
 
     [Fact]
     public async Task Plane_FitsTheTiltedTopAndCorrectsTheSpanAlongIt()
@@ -243,7 +243,7 @@ public class TouchSenseTests
         Assert.Null(cell.Record[RunRecordKeys.KeptPlanes]);
     }
 
-    // ------------------------------------------------------------------ job 12: switched off
+    // ------------------------------------------------------------------ switched off
 
     [Fact]
     public async Task SwitchedOff_ReappliesKeptHeightPlaneAndShift_WithoutMoving()
@@ -302,7 +302,7 @@ public class TouchSenseTests
         }, message);
     }
 
-    // ------------------------------------------------------------------ job 23: texts and corrections
+    // ------------------------------------------------------------------ texts and corrections
 
     [Fact]
     public void Of_GivesEachProbeFailureItsSentence()
