@@ -144,7 +144,7 @@ public static class RunRecordKeys
     {
         // The 1e9 marker in the first slot hands the value to PointFit. This check runs before the
         // generic rule, so a tagged vector is never judged by its component count.
-        if (packed is { Length: > 0 } && packed[0] == 1e9)
+        if (packed is { Length: > 0 } && packed[0] == PointFit.FormatMarker)
             return PointFit.IsMeasurement(packed);
 
         // An untagged vector needs at least four components. For example, {0,0,0,0} is false,

@@ -8,7 +8,7 @@ public readonly record struct CircleSettings(bool OrbitEnabled, double OrbitSegm
     /// <summary>
     /// Orbit is off by default, with a 2° segment sweep. From also falls back to this sweep.
     /// </summary>
-    public static CircleSettings Default { get; } = new(false, 2);
+    public static CircleSettings Default { get; } = new(false, CircleGeometry.DefaultOrbitSegmentSweepDeg);
 
     public const string OrbitEnabledKey = "Circle:OrbitEnabled";
     public const string SegmentSweepKey = "Circle:SegmentSweepDeg";
@@ -22,7 +22,7 @@ public readonly record struct CircleSettings(bool OrbitEnabled, double OrbitSegm
         // A value at or below 0, above 360, or NaN falls back to the default. For example, "0"
         // gives 2 and "360" stays 360.
         var sweep = double.TryParse(segmentSweepDeg, NumberStyles.Float, CultureInfo.InvariantCulture, out var s)
-                    && s > 0 && s <= 360
+                    && s > 0 && s <= CircleGeometry.CoarsestSegmentSweepDeg
             ? s
             : Default.OrbitSegmentSweepDeg;
         return new CircleSettings(orbit, sweep);

@@ -12,9 +12,6 @@ namespace EvraNix.Automation.ProgramModel;
 /// </summary>
 internal sealed class ProbeWatchdog : IDisposable
 {
-    private const string ChangedDuringProbe =
-        "The welder or robot device was changed during the probe — the arm was stopped.";
-
     private readonly ITouchSensingWelder _welder;
     private readonly StopIssuer _stops;
     private readonly Func<bool> _welderCurrent;
@@ -73,12 +70,12 @@ internal sealed class ProbeWatchdog : IDisposable
             if (!Ask(_welderCurrent))
             {
                 Latch(new TouchSensingLostException(TouchSensingLostReason.ConfigurationChanged,
-                    ChangedDuringProbe), suppressStop: false); _stops.Issue(); return;
+                    TouchSenseText.DeviceChanged), suppressStop: false); _stops.Issue(); return;
             }
             if (!Ask(_robotCurrent))
             {
                 Latch(new TouchSensingLostException(TouchSensingLostReason.ConfigurationChanged,
-                    ChangedDuringProbe), suppressStop: true); return;
+                    TouchSenseText.DeviceChanged), suppressStop: true); return;
             }
             long ts;
             try { ts = _welder.LastSampleTimestamp; }
@@ -87,7 +84,7 @@ internal sealed class ProbeWatchdog : IDisposable
                 // A failed timestamp read is treated as the welder binding changing, and the stop
                 // is issued.
                 Latch(new TouchSensingLostException(TouchSensingLostReason.ConfigurationChanged,
-                    ChangedDuringProbe), suppressStop: false); _stops.Issue(); return;
+                    TouchSenseText.DeviceChanged), suppressStop: false); _stops.Issue(); return;
             }
 
             // A zero timestamp means no sample yet; a gap is recorded only between two distinct
@@ -106,7 +103,7 @@ internal sealed class ProbeWatchdog : IDisposable
             // Not updated for too long → latch the fault and stop the machine.
             if (ts == 0 || Stopwatch.GetElapsedTime(ts) > Limit)
             {
-                Latch(new TouchSignalStaleException("Welder touch signal is not updating."), suppressStop: false);
+                Latch(new TouchSignalStaleException(TouchSenseText.SignalNotUpdating), suppressStop: false);
                 _stops.Issue();
                 return;
             }

@@ -115,7 +115,7 @@ public static class TouchProbe
 
         // A probe must not start while the arc is on.
         if (welder.WeldingStart)
-            throw new TouchProbeException("Touch sense cannot start while the arc is on.");
+            throw new TouchProbeException(TouchSenseText.ArcIsOn);
 
         Report(progress, PhaseApproach, depthMm: 0, s.MaxDepthMm);
         Move(robot, start, s.ApproachSpeed);
@@ -124,7 +124,7 @@ public static class TouchProbe
 
         // The touch signal must read low before arming.
         if (await welder.ReadTouchAsync(ReadTimeout, ct).ConfigureAwait(false))
-            throw new TouchProbeException("Touch signal is stuck high — check the welder.");
+            throw new TouchProbeException(TouchSenseText.SignalStuckHigh);
 
         await TouchSensingHoldOff.WaitAsync(welder, ct).ConfigureAwait(false);
 
@@ -167,11 +167,11 @@ public static class TouchProbe
             }
             var fastStop = TouchProbeAxes.Along(axis, fast.Pose);
             // Stopping within 1 mm of the limit counts as reaching the floor.
-            if (sigma * (request.Limit - fastStop) < 1)
+            if (sigma * (request.Limit - fastStop) < TouchProbeSettings.LimitMarginMm)
                 throw new TouchProbeException(FloorText(request));
             // Less than 0.1 mm of travel means contact came almost at once, so the wire already
             // rested on the part.
-            if (TouchProbeAxes.Travel(axis, start, fast.Pose) < 0.1)
+            if (TouchProbeAxes.Travel(axis, start, fast.Pose) < TouchProbeSettings.AtStartMm)
                 throw new TouchProbeException(AtStartText(axis));
 
             // --- Retract from the fast stop.
@@ -189,10 +189,10 @@ public static class TouchProbe
             // The fine target is only 0.5 mm past the fast stop, so a fine pass that finds nothing
             // ends close to the first contact instead of running deep.
             var fine = await DescendAsync(robot, stops, welder, dog,
-                    TouchProbeAxes.With(axis, start, fastStop + sigma * 0.5), s.FineSpeed, start, axis, progress, PhaseFine, s.MaxDepthMm, ct)
+                    TouchProbeAxes.With(axis, start, fastStop + sigma * TouchProbeSettings.FineOvertravelMm), s.FineSpeed, start, axis, progress, PhaseFine, s.MaxDepthMm, ct)
                 .ConfigureAwait(false);
             if (!fine.Touched)
-                throw new TouchProbeException("No contact in the fine pass — the part moved or the wire was pushed back.");
+                throw new TouchProbeException(TouchSenseText.NoContactInFinePass);
 
             success = true;
             var result = new TouchProbeResult(fine.Pose.Z, fast.Pose.Z, Stopwatch.GetElapsedTime(started), dog.MaxGap)
@@ -355,7 +355,7 @@ public static class TouchProbe
             if (Distance(r, target) > ExternalStopShortfallMm)
             {
                 await DisarmAsync(welder).ConfigureAwait(false);
-                throw new OperationCanceledException("stopped externally");
+                throw new OperationCanceledException(TouchSenseText.StoppedExternally);
             }
             return new Descent(false, r);
         }
@@ -426,7 +426,7 @@ public static class TouchProbe
 
             // A touch that will not let go is a stuck or bent wire.
             if (Stopwatch.GetElapsedTime(since) > ReleaseTimeout)
-                throw new TouchProbeException("Touch signal stays high after retract — wire stuck or bent.");
+                throw new TouchProbeException(TouchSenseText.SignalStaysHighAfterRetract);
 
             await Task.Delay(ReleasePollInterval, ct).ConfigureAwait(false);
         }
@@ -505,7 +505,7 @@ public static class TouchProbe
 
     private static string AtStartText(TouchProbeAxis axis) =>
         axis == TouchProbeAxis.Z
-            ? "The wire is touching the part at the start point — move the start point up."
+            ? TouchSenseText.WireTouchingAtStart
             : TouchSenseText.WireTouchingAtStartAlong(axis);
 
     private static void ThrowIfWatchdogFaulted(ProbeWatchdog dog, Task moveEnded)

@@ -209,7 +209,7 @@ public sealed class TouchSenseStep : BlockStep
             if (r11 != 0)
                 throw new TouchProbeException(TouchSenseText.MoveRejected(r11));
 
-            r.Detail(Id, "dry run — height not measured");
+            r.Detail(Id, TouchSenseText.DryRun);
             return null;
         }
 
@@ -350,8 +350,7 @@ public sealed class TouchSenseStep : BlockStep
         // A lateral probe fits no plane: leaving extra starts in place would quietly make it neither,
         // so it is refused rather than ignored.
         if (ExtraStarts.Length != 0)
-            throw new InvalidOperationException(
-                "Remove the extra probe points first — plane fitting works only along Z.");
+            throw new InvalidOperationException(TouchSenseText.LateralNeedsOnePoint);
 
         if (r.KeptOnOtherAxis(Id, Axis, out string? heldAxis))
             throw new InvalidOperationException(TouchSenseText.KeptOnAnotherAxis(_name, heldAxis!, Axis));
@@ -514,7 +513,7 @@ public sealed class TouchSenseStep : BlockStep
                 if (rc != 0)
                     throw new TouchProbeException(TouchSenseText.At(names[i], TouchSenseText.MoveRejected(rc)));
             }
-            r.Detail(Id, "dry run — height not measured");
+            r.Detail(Id, TouchSenseText.DryRun);
             return null;
         }
 
@@ -708,8 +707,7 @@ public sealed class TouchSenseStep : BlockStep
         if (TouchProbeAxes.IsLateral(Axis))
         {
             if (ExtraStarts.Length != 0)
-                throw new InvalidOperationException(
-                    "Remove the extra probe points first — plane fitting works only along Z.");
+                throw new InvalidOperationException(TouchSenseText.LateralNeedsOnePoint);
             if (!r.TryReplayLateral(Id, Axis, out double remembered))
                 throw new InvalidOperationException(TouchSenseText.NothingToReuse(_name));
             ApplyLateral(r, remembered, replayed: true);

@@ -54,7 +54,7 @@ public static class RobotCircleExtensions
         double travelAngleDeg,
         double workAngleDeg,
         Velocity travel,
-        double orbitSegmentSweepDeg = 2.0,
+        double orbitSegmentSweepDeg = CircleGeometry.DefaultOrbitSegmentSweepDeg,
         bool orbitEnabled = false,
         string blockId = "",
         string centreName = "")
@@ -105,7 +105,7 @@ public static class RobotCircleExtensions
 
         // An approach under 0.5 mm is skipped, since the arm is already on the ring. A longer one
         // must succeed before any arc is cut.
-        if (plan.ApproachMm >= 0.5)
+        if (plan.ApproachMm >= CircleGeometry.MinApproachMm)
         {
             var toEntry = Issue(
                 () => robot.MoveLin(plan.Start, travel),
