@@ -9,7 +9,7 @@ public static partial class AdaptRuntime
         /// <summary>A world point in the measured plane's own coordinates, depth included.</summary>
         public Vector3<double> ToLocal(Point3<double> p)
         {
-            var (x, y, z) = _r.MulT(p.X - _o.X, p.Y - _o.Y, p.Z - _o.Z);
+            var (x, y, z) = _rotation.MulT(p.X - _origin.X, p.Y - _origin.Y, p.Z - _origin.Z);
             return new Vector3<double>(x, y, z);
         }
 
@@ -19,8 +19,8 @@ public static partial class AdaptRuntime
         /// </summary>
         public PlanarFit ToLocalFit(PlanarFit world)
         {
-            var at = world.Apply(_o);
-            var (x, y, _) = _r.MulT(at.X - _o.X, at.Y - _o.Y, 0.0);
+            var at = world.Apply(_origin);
+            var (x, y, _) = _rotation.MulT(at.X - _origin.X, at.Y - _origin.Y, 0.0);
             return PlanarFit.FromComponents(x, y, world.RotationDegrees);
         }
     }

@@ -162,12 +162,12 @@ public static partial class AdaptRuntime
         if (!walked)
         {
             var svc = r.Context.GetRequiredDevice<IAdaptivePointService>();
-            var spanSetD = new HashSet<string>(names, StringComparer.Ordinal);
+            var anchorNames = new HashSet<string>(names, StringComparer.Ordinal);
             for (int i = 0; i < n; i++)
             {
                 // Only targets named as anchors take a device measurement; any other target stays
                 // unmeasured and is later placed by the fit.
-                if (!spanSetD.Contains(occName[i])) continue;
+                if (!anchorNames.Contains(occName[i])) continue;
                 var point = svc.Get(occName[i]);
                 // Anything other than a settled Ok result leaves the target unmeasured with zero
                 // correction, and the warning below records why.
@@ -292,8 +292,8 @@ public static partial class AdaptRuntime
         for (int i = 0; i < n; i++) if (wasWalked[i] && IsPerPoint(i)) anyPerPoint = true;
 
         // The targets' taught positions, in the plane's own coordinates under a plane.
-        var tm = new Vector3<double>[n];
-        for (int i = 0; i < n; i++) tm[i] = planeFrame is not { } mf ? (Vector3<double>)original[i].Position : mf.ToLocal(original[i].Position);
+        var targets = new Vector3<double>[n];
+        for (int i = 0; i < n; i++) targets[i] = planeFrame is not { } mf ? (Vector3<double>)original[i].Position : mf.ToLocal(original[i].Position);
 
         int usedAnchors = confirmations.Count;
         // Per-point targets never enter the lateral fit. A name used by several targets counts
@@ -307,7 +307,7 @@ public static partial class AdaptRuntime
         var anchors = new List<PlanarFit.SpanAnchor>();
         for (int i = 0; i < n; i++)
             if (measured[i] && !IsPerPoint(i))
-                anchors.Add(new PlanarFit.SpanAnchor((Point3<double>)tm[i], planeFrame is { } af ? af.ToLocalOffset(correction[i]) : correction[i], i));
+                anchors.Add(new PlanarFit.SpanAnchor((Point3<double>)targets[i], planeFrame is { } af ? af.ToLocalOffset(correction[i]) : correction[i], i));
         if (planeFrame is { } cf)
         {
             foreach (var c in confirmations)
@@ -316,7 +316,7 @@ public static partial class AdaptRuntime
         else
             anchors.AddRange(confirmations);
 
-        var span = PlanarFit.SpanAt(null, tm, anchors);
+        var span = PlanarFit.SpanAt(null, targets, anchors);
         PlanarFit? fit = span.Transform;
         var adaptCorr = span.Offsets;
         var adaptYaw = new double[n];
@@ -420,7 +420,7 @@ public static partial class AdaptRuntime
                 var ownFit = PlanarFit.FromComponents(own[0], own[1], own[2]);
                 if (planeFrame is { } of)
                     ownFit = of.ToLocalFit(ownFit);
-                var ownSpan = PlanarFit.SpanAt(ownFit, tm, anchors);
+                var ownSpan = PlanarFit.SpanAt(ownFit, targets, anchors);
                 fit = ownSpan.Transform;
                 adaptCorr = ownSpan.Offsets;
                 // Accepting an operator fit counts as a located part, so the stop below does not
@@ -564,14 +564,14 @@ public static partial class AdaptRuntime
     /// </remarks>
     private readonly partial struct PlaneFrameMap
     {
-        private readonly PlaneCorrection.M3 _r;
-        private readonly Point3<double> _o;
+        private readonly PlaneCorrection.M3 _rotation;
+        private readonly Point3<double> _origin;
 
         public PlaneFrameMap(Pose3<double> frame)
         {
             Pose = frame;
-            _r = PlaneCorrection.M3.FromPose(frame);
-            _o = frame.Position;
+            _rotation = PlaneCorrection.M3.FromPose(frame);
+            _origin = frame.Position;
         }
 
         public Pose3<double> Pose { get; }
@@ -581,17 +581,17 @@ public static partial class AdaptRuntime
             // MulT applies the transpose of the plane's rotation, taking a world direction into
             // plane coordinates; the third component is the depth along the normal and is dropped
             // so only the in-plane slide reaches the lateral fit.
-            var (x, y, _) = _r.MulT(v.X, v.Y, v.Z);
+            var (x, y, _) = _rotation.MulT(v.X, v.Y, v.Z);
             return new Vector3<double>(x, y, 0.0);
         }
 
         public Vector3<double> InPlane(Vector3<double> v)
         {
-            var (x, y, _) = _r.MulT(v.X, v.Y, v.Z);
+            var (x, y, _) = _rotation.MulT(v.X, v.Y, v.Z);
             // Carries the in-plane part back to world with the depth zeroed. At zero tilt the
             // rotation is the identity and this reduces to zeroing world Z, matching the
             // scalar-height branch.
-            var (wx, wy, wz) = _r.Mul(x, y, 0.0);
+            var (wx, wy, wz) = _rotation.Mul(x, y, 0.0);
             return new Vector3<double>(wx, wy, wz);
         }
     }

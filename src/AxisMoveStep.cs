@@ -160,7 +160,7 @@ public sealed class AxisMoveStep : BlockStep
         bool bridging = false;
         // Example: a wrapping rotary axis at 350 with an absolute target of 10 gives a target
         // travel of 20, not -340, so dir is +1.
-        double targetTrack = AtAxisLevelSet(_target);
+        double targetTrack = TravelTo(_target);
         // A dir of zero (target equal to start) disables all waiting; every row then runs at once
         // at its own SpeedPercent.
         int dir = Math.Sign(targetTrack);
@@ -181,7 +181,7 @@ public sealed class AxisMoveStep : BlockStep
                 var row = Rows[k];
                 // The first row starts at zero travel and never waits; each later row waits for
                 // the previous row's Until.
-                double rowStart = k != 0 ? AtAxisLevelSet(Rows[k - 1].Until) : 0.0;
+                double rowStart = k != 0 ? TravelTo(Rows[k - 1].Until) : 0.0;
 
                 // Re-note the axis call only when a wait is about to happen, so the display shows
                 // the axis as the thing being waited on.
@@ -221,7 +221,7 @@ public sealed class AxisMoveStep : BlockStep
                 r.RunToken.ThrowIfCancellationRequested();
 
                 var pose = At(points, k, r, row.Target);
-                double rowEnd = AtAxisLevelSet(row.Until);
+                double rowEnd = TravelTo(row.Until);
                 // Example: rowEnd 90, track 30, speed 20 per second gives 3 s; the clamp keeps the
                 // row end from going past the target travel. A percentage speed gives no units per
                 // second, so the row runs at its SpeedPercent.
@@ -265,7 +265,7 @@ public sealed class AxisMoveStep : BlockStep
             r.Waits.ClearCall();
         }
 
-        double LevelSetStep(double from, double to)
+        double TravelBetween(double from, double to)
         {
             if (!continuous)
                 return to - from;
@@ -274,10 +274,10 @@ public sealed class AxisMoveStep : BlockStep
         }
 
         // A relative target is already a displacement; an absolute one is measured from the start.
-        double AtAxisLevelSet(double positionInBlockSpace)
+        double TravelTo(double position)
             => _verb != AxisOperation.MoveRelative
-                ? LevelSetStep(start, positionInBlockSpace)
-                : positionInBlockSpace;
+                ? TravelBetween(start, position)
+                : position;
 
         // While the arm was moving between polls, the axis may have covered more than half a turn;
         // the step is then taken as the one nearest to what the axis could reach in the direction
@@ -285,7 +285,7 @@ public sealed class AxisMoveStep : BlockStep
         // step stays the shortest arc.
         void ObserveAxisReading(double value)
         {
-            double step = LevelSetStep(last, value);
+            double step = TravelBetween(last, value);
             if (continuous && bridging && dir != 0 && !_speedIsPercent)
             {
                 // The farthest the axis could have turned since the last reading at the commanded

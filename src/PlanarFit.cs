@@ -205,13 +205,13 @@ public readonly record struct PlanarFit
 
         // Full-length target space throughout — NO row indirection.
         var anchorAt = new List<int>();
-        var tx = new List<Point3<double>>();
-        var fx = new List<Point3<double>>();
+        var taughtAnchors = new List<Point3<double>>();
+        var foundAnchors = new List<Point3<double>>();
         var targetOffsets = new Vector3<double>[targets.Count];
         foreach (var a in anchors)
         {
-            tx.Add(a.Taught);
-            fx.Add(a.Found);
+            taughtAnchors.Add(a.Taught);
+            foundAnchors.Add(a.Found);
             // Anchors whose TargetIndex lies outside the target list still feed the fit and the
             // residual, but they give no height offset. With duplicate indices the later offset
             // overwrites the earlier one.
@@ -227,11 +227,11 @@ public readonly record struct PlanarFit
         var offsets = new Vector3<double>[perTarget.Count];
 
         // No anchor AND no transform: correct nothing.
-        if (tx.Count == 0 && fit is null)
+        if (taughtAnchors.Count == 0 && fit is null)
             return new SpanCorrection(offsets, 0.0, 0.0);
 
         // The fit to record AND apply is the caller's, if given.
-        var f = fit ?? Solve(tx, fx);
+        var f = fit ?? Solve(taughtAnchors, foundAnchors);
 
         for (int i = 0; i < perTarget.Count; i++)
         {

@@ -245,6 +245,6 @@ public readonly partial record struct PointFit : IEquatable<PointFit>
 
     /// <summary>True when the blob decodes to a fit that would actually move the point.</summary>
     public static bool IsMeasurement(double[]? packed) =>
-        TryUnpack(packed, out var fit) && (fit._lateral.Translation.Item1 != 0.0 || fit._lateral.Translation.Item2 != 0.0
+        TryUnpack(packed, out var fit) && (fit._lateral.Translation.X != 0.0 || fit._lateral.Translation.Y != 0.0
             || fit.RotationDegrees != 0.0 || fit._heightStartDz != 0.0 || fit._heightEndDz != 0.0);
 }

@@ -205,9 +205,9 @@ public sealed class TouchSenseStep : BlockStep
         {
             // In a dry run the arm still visits the start, so the path can be checked, but nothing
             // is corrected and nothing is kept.
-            int r11 = r.Robot.MoveLin(start, _settings.ApproachSpeed);
-            if (r11 != 0)
-                throw new TouchProbeException(TouchSenseText.MoveRejected(r11));
+            int rc = r.Robot.MoveLin(start, _settings.ApproachSpeed);
+            if (rc != 0)
+                throw new TouchProbeException(TouchSenseText.MoveRejected(rc));
 
             r.Detail(Id, TouchSenseText.DryRun);
             return null;
@@ -372,12 +372,12 @@ public sealed class TouchSenseStep : BlockStep
             return null;
         }
 
-        string? won = TouchSenseText.WelderRefusal(r.Welder);
-        if (won is not null)
-            throw new InvalidOperationException(won);
-        string? warm = TouchSenseText.RobotRefusal(r.Robot);
-        if (warm is not null)
-            throw new InvalidOperationException(warm);
+        string? ready = TouchSenseText.WelderRefusal(r.Welder);
+        if (ready is not null)
+            throw new InvalidOperationException(ready);
+        string? armReady = TouchSenseText.RobotRefusal(r.Robot);
+        if (armReady is not null)
+            throw new InvalidOperationException(armReady);
 
         string? noRef = TouchAxisReference.Refusal(_axisReference, Axis, start, _settings.FastSpeed, _settings.FineSpeed, _name);
         if (noRef is not null)
@@ -517,12 +517,12 @@ public sealed class TouchSenseStep : BlockStep
             return null;
         }
 
-        string? won = TouchSenseText.WelderRefusal(r.Welder);
-        if (won is not null)
-            throw new InvalidOperationException(won);
-        string? warm = TouchSenseText.RobotRefusal(r.Robot);
-        if (warm is not null)
-            throw new InvalidOperationException(warm);
+        string? ready = TouchSenseText.WelderRefusal(r.Welder);
+        if (ready is not null)
+            throw new InvalidOperationException(ready);
+        string? armReady = TouchSenseText.RobotRefusal(r.Robot);
+        if (armReady is not null)
+            throw new InvalidOperationException(armReady);
 
         // Every reference must exist and agree with its start, and must not have been measured
         // from another probe — a kept lateral offset moves the TCP, so the first touch on the next
