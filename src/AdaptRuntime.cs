@@ -75,10 +75,9 @@ public static partial class AdaptRuntime
         var occOriginal = new Pose3<double>[occName.Length];
         for (int i = 0; i < occName.Length; i++) occOriginal[i] = Pose(occName[i]);
 
-        var original = occOriginal;
         // A saved fit is reused only when the span and the original poses match; any change to
         // either forces a fresh walk.
-        if (r.TryReplayFit(blockId, occName, original, out var replay))
+        if (r.TryReplayFit(blockId, occName, occOriginal, out var replay))
             return replay;
         // Reached only when no saved fit applies, so the weld is settled only before a run that
         // moves unattended to measure.
@@ -176,11 +175,11 @@ public static partial class AdaptRuntime
                     measured[i] = true;
                     // Example: an original X of 100 mm and a settled X of 102.5 mm give a
                     // correction of +2.5 mm in X.
-                    correction[i] = ok.Pose.Position - original[i].Position;
+                    correction[i] = ok.Pose.Position - occOriginal[i].Position;
                     wasWalked[i] = true;
                     r.Context.Logger.LogInformation(
                         "  anchor '{Anchor}': current={Current}, live={Live}, correction=live-current={Correction}",
-                        occName[i], original[i], ok.Pose, correction[i]);
+                        occName[i], occOriginal[i], ok.Pose, correction[i]);
                     continue;
                 }
                 // no settled pose this triggering yet: never a fabricated one.
@@ -250,8 +249,8 @@ public static partial class AdaptRuntime
             if (wasWalked[i])
             {
                 foundNames.Add(occName[i]);
-                foundTaught.Add((Vector3<double>)original[i].Position);
-                foundMeasured.Add((Vector3<double>)(original[i].Position + correction[i]));
+                foundTaught.Add((Vector3<double>)occOriginal[i].Position);
+                foundMeasured.Add((Vector3<double>)(occOriginal[i].Position + correction[i]));
                 r.ReportAdaptPoint(blockId, occName[i], true, "");
             }
             else
@@ -261,7 +260,7 @@ public static partial class AdaptRuntime
                     : "no live correction available for this point.";
                 missingNames.Add(occName[i]);
                 missingReasons.Add(reason);
-                missingTaught.Add((Vector3<double>)original[i].Position);
+                missingTaught.Add((Vector3<double>)occOriginal[i].Position);
                 r.ReportAdaptPoint(blockId, occName[i], false, reason);
             }
         }
@@ -293,7 +292,7 @@ public static partial class AdaptRuntime
 
         // The targets' taught positions, in the plane's own coordinates under a plane.
         var targets = new Vector3<double>[n];
-        for (int i = 0; i < n; i++) targets[i] = planeFrame is not { } mf ? (Vector3<double>)original[i].Position : mf.ToLocal(original[i].Position);
+        for (int i = 0; i < n; i++) targets[i] = planeFrame is not { } mf ? (Vector3<double>)occOriginal[i].Position : mf.ToLocal(occOriginal[i].Position);
 
         int usedAnchors = confirmations.Count;
         // Per-point targets never enter the lateral fit. A name used by several targets counts
@@ -398,7 +397,7 @@ public static partial class AdaptRuntime
 
         var hApplied = new HashSet<string>(StringComparer.Ordinal);
         r.ReportAdaptFit(blockId, occName,
-            planeFrame is { } rf ? BaseOffsets(fit, anchors, rf.Pose, original) : adaptCorr,
+            planeFrame is { } rf ? BaseOffsets(fit, anchors, rf.Pose, occOriginal) : adaptCorr,
             adaptApply, distinctIds, featureMeasured);
 
         if (review)

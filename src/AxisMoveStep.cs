@@ -48,7 +48,7 @@ public sealed class AxisMoveStep : BlockStep
     public string AxisName { get; } = "";
     public string Marker { get; } = "";
     /// <summary>Sync rows, ascending by <see cref="AxisSyncRow.Until"/>. Empty for a plain move.</summary>
-    public System.Collections.Generic.IReadOnlyList<AxisSyncRow> Rows { get; init; } = System.Array.Empty<AxisSyncRow>();
+    public IReadOnlyList<AxisSyncRow> Rows { get; init; } = Array.Empty<AxisSyncRow>();
 
     public AxisMoveStep(string id,
                         string deviceRole, string axisName, string marker,
@@ -66,17 +66,17 @@ public sealed class AxisMoveStep : BlockStep
     }
     /// <summary>The facade calls this — <c>Run(r, Positioner.Tilt)</c> — binding the axis and
     /// running the step with no points.</summary>
-    public System.Threading.Tasks.Task Run(RunScope scope, MotionDevices.IMotionAxis axis)
+    public Task Run(RunScope scope, MotionDevices.IMotionAxis axis)
     {
-        _axis = axis ?? throw new System.ArgumentNullException(nameof(axis));
-        return base.Run(scope, System.Array.Empty<Pose3<double>>());
+        _axis = axis ?? throw new ArgumentNullException(nameof(axis));
+        return base.Run(scope, Array.Empty<Pose3<double>>());
     }
 
     /// <summary>The form with points — the poses the sync table's rows resolve against.</summary>
-    public System.Threading.Tasks.Task Run(RunScope scope, MotionDevices.IMotionAxis axis,
-                                           params Pose3<double>[] points)
+    public Task Run(RunScope scope, MotionDevices.IMotionAxis axis,
+                    params Pose3<double>[] points)
     {
-        _axis = axis ?? throw new System.ArgumentNullException(nameof(axis));
+        _axis = axis ?? throw new ArgumentNullException(nameof(axis));
         return base.Run(scope, points);
     }
 
@@ -94,7 +94,7 @@ public sealed class AxisMoveStep : BlockStep
     protected override async Task<Task?> Step(RunScope r, Pose3<double>[] points)
     {
         // The axis arrives with the call — the facade method binds it.
-        var axis = _axis ?? throw new System.InvalidOperationException(
+        var axis = _axis ?? throw new InvalidOperationException(
             $"AxisMoveStep '{Id}' requires its axis — call Run(scope, axis); emitted programs do this via the facade, e.g. Run(__run, Positioner.Tilt).");
         // Binding happens before any command runs, so the role and name resolve to this axis even
         // when the move itself faults.
@@ -146,7 +146,7 @@ public sealed class AxisMoveStep : BlockStep
         // this reading, so an unhomed or mismatched axis is refused before anything moves.
         var reading = await AxisLeaf.ReadAsync(axis, Kind, r.RunToken);
         if (!reading.KindMatches || reading.Value is not { } startValue)
-            throw new System.InvalidOperationException(axis.Name + ": sync table needs a readable, homed axis position.");
+            throw new InvalidOperationException(axis.Name + ": sync table needs a readable, homed axis position.");
 
         double start = startValue;
         // A rotary axis that wraps is tracked by shortest-arc steps between readings.

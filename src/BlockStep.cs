@@ -82,8 +82,7 @@ public abstract class BlockStep(string id)
         await scope.EnterStretchIfStart(Id);
 
         scope.Progress.Started(Id);
-        var blockType = GetType();
-        var blockLabel = blockType.Name;
+        var blockLabel = GetType().Name;
         var clock = scope.Clock;
         var blockEnteredAt = clock.GetTimestamp();
         // The block is entered before its call is noted, because EnterBlock clears any call.

@@ -222,9 +222,7 @@ public readonly record struct PlanarFit
             }
         }
 
-        IReadOnlyList<Vector3<double>> perTarget = targets;
-        IReadOnlyList<Vector3<double>> perAnchor = targetOffsets;
-        var offsets = new Vector3<double>[perTarget.Count];
+        var offsets = new Vector3<double>[targets.Count];
 
         // No anchor AND no transform: correct nothing.
         if (taughtAnchors.Count == 0 && fit is null)
@@ -233,13 +231,13 @@ public readonly record struct PlanarFit
         // The fit to record AND apply is the caller's, if given.
         var f = fit ?? Solve(taughtAnchors, foundAnchors);
 
-        for (int i = 0; i < perTarget.Count; i++)
+        for (int i = 0; i < targets.Count; i++)
         {
-            Point3<double> p = (Point3<double>)perTarget[i];
+            Point3<double> p = (Point3<double>)targets[i];
             // Only X and Y change under Apply, so delta.Z is always 0, and Z is filled from the
             // anchors' height offsets instead.
             Vector3<double> delta = f.Apply(p) - p;
-            offsets[i] = new Vector3<double>(delta.X, delta.Y, HeightOffset(perTarget, perAnchor, anchorAt, i));
+            offsets[i] = new Vector3<double>(delta.X, delta.Y, HeightOffset(targets, targetOffsets, anchorAt, i));
         }
 
         // The ANCHOR residual: the largest XY miss of a mapped taught anchor.

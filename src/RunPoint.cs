@@ -6,7 +6,6 @@ using RocketWelder.SDK.Abstractions;
 namespace EvraNix.Automation.ProgramModel;
 
 /// <summary>A named handle onto the run's pose table, kept for programs emitted by an older host.</summary>
-#pragma warning disable CS0618
 [Obsolete("A RunPoint reads and writes the run's pose table, which a program built by this host no longer drives from — a point is a variable and motion reads the variable. Use the point's own variable instead (t1). This still works for a program emitted by an older host.", error: false)]
 public sealed class RunPoint
 {

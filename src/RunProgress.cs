@@ -89,10 +89,10 @@ public static class RunPausePort
     /// The park prefix extends this one, so a match on this prefix alone also takes in park names.
     /// </summary>
     public const string Prefix = "rw.run.pause.";
-    public static string Name(RocketWelder.SDK.Abstractions.RunId runId) => Prefix + runId;
+    public static string Name(RunId runId) => Prefix + runId;
     /// <summary>Port name of the park switch of a run.</summary>
     public const string ParkPrefix = "rw.run.pause.park.";
-    public static string ParkName(RocketWelder.SDK.Abstractions.RunId runId) => ParkPrefix + runId;
+    public static string ParkName(RunId runId) => ParkPrefix + runId;
 }
 
 /// <summary>
@@ -101,5 +101,5 @@ public static class RunPausePort
 public static class OperatorPromptPort
 {
     public const string Prefix = "rw.run.prompt.";
-    public static string Name(RocketWelder.SDK.Abstractions.RunId runId) => Prefix + runId;
+    public static string Name(RunId runId) => Prefix + runId;
 }

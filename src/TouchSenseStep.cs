@@ -624,12 +624,11 @@ public sealed class TouchSenseStep : BlockStep
             // on the underlying surface — a weld bead, a spatter lump, meltdown — and least squares
             // folds it in no matter how many others agree, because a fourth point overdetermines
             // the plane. Three say nothing: they always fit with zero residual.
-            double tolerance = _surfaceTolerance;
             // At three points the residual is always zero, so the check only bites from four
             // points up; the reported start is the one farthest off either plane.
-            if (count >= 4 && plane.MaxResidualMm > tolerance)
+            if (count >= 4 && plane.MaxResidualMm > _surfaceTolerance)
                 throw new TouchProbeException(
-                    TouchSenseText.PlaneResidualOverLimit(_name, names[WorstResidual(samples, plane)], plane.MaxResidualMm, tolerance));
+                    TouchSenseText.PlaneResidualOverLimit(_name, names[WorstResidual(samples, plane)], plane.MaxResidualMm, _surfaceTolerance));
 
             Apply(r, TouchCorrection.Of(plane), replayed: false);
             return null;

@@ -244,8 +244,8 @@ namespace EvraNix.Automation.ProgramModel
         /// </summary>
         private static string Name(object device) => device switch
         {
-            IWeldingMachine welder => ((IDevice)welder).Id.ToString(),
-            IRobot robot => ((IDevice)robot).Id.ToString(),
+            IWeldingMachine welder => welder.Id.ToString(),
+            IRobot robot => robot.Id.ToString(),
             null => "(none)",
             _ => device.GetType().Name,
         };
