@@ -116,4 +116,4 @@ public static class AxisLeaf
 /// One reading of a device axis — whether its kind matched what was asked, the value if it had one,
 /// the axis's tolerance in its own unit, and its capabilities, all read from the same reference.
 /// </summary>
-public readonly record struct AxisReading(bool KindMatches, double? Value, double Tolerance, RocketWelder.SDK.Devices.Motion.AxisCapabilities Capabilities);
+public readonly record struct AxisReading(bool KindMatches, double? Value, double Tolerance, AxisCapabilities Capabilities);

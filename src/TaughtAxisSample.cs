@@ -41,10 +41,10 @@ public readonly record struct TaughtAxisSample(
             d = ((d % 360) + 360) % 360;
             // The shorter way round wins, so 350 becomes 10 and 180 stays 180; the result never
             // exceeds 180.
-            return System.Math.Min(d, 360 - d);
+            return Math.Min(d, 360 - d);
         }
         // Linear axes, and revolving ones without ManagesDirection, are compared without wrapping,
         // so 350° and 10° read as 340 apart.
-        return System.Math.Abs(d);
+        return Math.Abs(d);
     }
 }
