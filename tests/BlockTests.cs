@@ -255,9 +255,9 @@ public class BlockTests
     public async Task AxisSync_PacesTheArmsRowsAlongTheTrack(bool percent)
     {
         var cell = new TestCell();
-        var step = new AxisMoveStep("y", "track", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveRelative, 100, percent ? 25 : 50, percent)
+        var step = new AxisMoveStep("y", "track", "Slide", "Slide", AxisKind.Linear, AxisOperation.MoveRelative, 200, percent ? 25 : 50, percent)
         {
-            Rows = [new AxisSyncRow(50, "B", 20), new AxisSyncRow(100, "A", 20)],
+            Rows = [new AxisSyncRow(50, "B", 20), new AxisSyncRow(200, "A", 20)],
         };
         await TestCell.Run(step, cell.Scope(), cell.Slide);
         var rows = Lines(cell, "MoveLin");
@@ -265,10 +265,10 @@ public class BlockTests
         // Row 1: 70.71 mm from home to B while the track covers 50 mm at 50 mm/s, with 10 % headroom.
         Assert.StartsWith("MoveLin (150, 50, 10, 180, 0, 0)", rows[0]);
         Assert.Equal(percent ? 20 : Math.Sqrt(5000) / 0.9, Percent(rows[0]), 0.01);
-        // Row 2 waits for the track to pass 50, so 100 mm to A in at most the last 1 s.
+        // Row 2 waits for the track to pass 50, so 100 mm to A in at most the last 3 s.
         Assert.StartsWith("MoveLin (50, 50, 10, 180, 0, 0)", rows[1]);
-        Assert.True(percent ? Percent(rows[1]) == 20 : Percent(rows[1]) >= 100 / 0.9 - 0.01, rows[1]);
-        Assert.Equal(100, cell.Slide.Offset!.Value.Value, 1e-6);
+        Assert.True(percent ? Percent(rows[1]) == 20 : Percent(rows[1]) >= 100 / (3 * 0.9) - 0.01, rows[1]);
+        Assert.Equal(200, cell.Slide.Offset!.Value.Value, 1e-6);
     }
 
     [Fact]
