@@ -216,15 +216,8 @@ public sealed class PlaneCorrection
         if (axis.Length < 1e-12)
             return new Pose3<double>(pose.X, pose.Y, z, pose.Rx, pose.Ry, pose.Rz);
         return new Pose3<double>(new Point3<double>(pose.X, pose.Y, z),
-            Turn(pose.Rotation, axis.Normalize(), AngleDegrees(from, to) * Math.PI / 180.0));
+            CirclePlan.Turn(pose.Rotation, axis.Normalize(), AngleDegrees(from, to) * Math.PI / 180.0));
     }
-
-    /// <summary>The orientation turned by <paramref name="angle"/> radians about the world's unit <paramref name="axis"/>.</summary>
-    internal static Rotation3<double> Turn(Rotation3<double> r, Vector3<double> axis, double angle) =>
-        Rotation3<double>.FromMatrix3x3(Matrix3x3<double>.FromColumns(
-            CircleGeometry.Rotate(r.Rotate(Vector3<double>.EX), axis, angle),
-            CircleGeometry.Rotate(r.Rotate(Vector3<double>.EY), axis, angle),
-            CircleGeometry.Rotate(r.Rotate(Vector3<double>.EZ), axis, angle)));
 
     private static double AngleDegrees(Vector3<double> a, Vector3<double> b) =>
         Math.Atan2(Vector3<double>.Cross(a, b).Length, Vector3<double>.Dot(a, b)) * 180.0 / Math.PI;

@@ -23,7 +23,7 @@ public readonly partial record struct PointFit
 
         var (nx, ny, nz) = _frameRotation.Mul(0.0, 0.0, 1.0);
         return new Pose3<double>(position,
-            PlaneCorrection.Turn(pose.Rotation, new Vector3<double>(nx, ny, nz), RotationDegrees * Math.PI / 180.0));
+            CirclePlan.Turn(pose.Rotation, new Vector3<double>(nx, ny, nz), RotationDegrees * Math.PI / 180.0));
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ public readonly record struct CirclePlan(
     /// the circle's axis — the same rotation the tracked point takes, applied to
     /// all three axes. This is what <c>Orbit</c> does and a held circle does not.
     /// </summary>
-    static Rotation3<double> Turn(Rotation3<double> rotation, Vector3<double> axis, double angle)
+    internal static Rotation3<double> Turn(Rotation3<double> rotation, Vector3<double> axis, double angle)
     {
         // Each axis of the start orientation turns about the circle's axis, so the torch keeps its
         // lean relative to the moving point.
